@@ -1,0 +1,10 @@
+namespace JalreZa.Tools
+{
+    public interface IDialContainer
+    {
+        /// <summary>
+        /// Looks up one dial by its code string.
+        /// </summary>
+        IDial GetDial(string code);
+    }
+}
