@@ -20,6 +20,7 @@ using JalreZa.Serialization;
 using JalreZa.Services;
 using JalreZa.Tools;
 using JalreZa.Components;
+using PropertyMetadata = JalreZa.Business.FieldManager.PropertyMetadata;
 
 namespace JalreZa.Business
 {
@@ -70,14 +71,8 @@ namespace JalreZa.Business
     protected BusinessBase(SerializationInfo info, StreamingContext context)
       : base(info, context)
     {
-      // A deserialized instance takes the next id from the same sequence as the default
-      // constructor. OnSetState overwrites _uniqueID with the serialized value when state is
-      // restored through that path.
-      if (ApplicationContext.ExecutionLocation != ApplicationContext.ExecutionLocations.Server)
-        _lastUniqueID = _lastUniqueID == long.MinValue ? -1L : _lastUniqueID - 1L;
-      else
-        _lastUniqueID = _lastUniqueID == long.MaxValue ? 1L : _lastUniqueID + 1L;
-      _uniqueID = _lastUniqueID;
+      // The base constructor has already run OnSetState, which restored the serialized id, so
+      // no new id is taken here and EqualsByUniqueID still matches the sender's instance.
     }
 
     #endregion

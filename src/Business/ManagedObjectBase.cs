@@ -115,6 +115,20 @@ namespace JalreZa.Business
 
         /// <summary>
         /// Adds an <see cref="PropertyInfo" /> object to the static list of
+        /// properties maintained by the <see cref="PropertyInfoManager"/>. The property type is
+        /// taken from the lambda, so P need not be written out.
+        /// </summary>
+        /// <param name="propertyLambdaExpression">Lambda expression indicating the property to register.</param>
+        /// <param name="propertyMetadata">Property metadata to associate with the registered property.</param>
+        protected static IPropertyInfo<P> RegisterProperty<P>(Expression<Func<T, P>> propertyLambdaExpression,
+            params IPropertyMetadata[] propertyMetadata)
+        {
+            var property = Reflection.Reflect<T>.GetProperty(propertyLambdaExpression);
+            return RegisterProperty<PropertyInfo<P>>(property.DeclaringType, new PropertyInfo<P>(property.Name, propertyMetadata));
+        }
+
+        /// <summary>
+        /// Adds an <see cref="PropertyInfo" /> object to the static list of
         /// properties maintained by the <see cref="PropertyInfoManager"/>.
         /// </summary>
         /// <param name="propertyLambdaExpression">Lambda expression indicating the property to register.</param>

@@ -75,7 +75,7 @@ namespace JalreZa.Business
         {
             // Items are written under "Items". OnSetState reads the same key back as C[], so the
             // key and the element type must agree in both places.
-            info.AddValue("Items", this.Items);
+            info.AddValue("Items", this.Items.ToArray());
         }
 
         /// <summary>

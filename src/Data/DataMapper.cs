@@ -2,6 +2,7 @@ using JalreZa.Business;
 using JalreZa.Business.FieldManager;
 using System;
 using System.Collections.Generic;
+using PropertyMetadata = JalreZa.Business.FieldManager.PropertyMetadata;
 
 namespace JalreZa.Data
 {

@@ -26,7 +26,7 @@ namespace JalreZa.Security
 
             string sql = string.Empty;
             // IDUser is an output parameter filled by whichever procedure runs below.
-            DataMap dataMap = new DataMap(3) { { new DataMapping("IDUser", typeof(int)) } };
+            DataMap dataMap = new DataMap(3) { { new DataMapping("IDUser", typeof(int)), null } };
             switch (identityParams.IdentityType)
             {
                 case IdentityType.PIN:
@@ -70,7 +70,7 @@ namespace JalreZa.Security
                     { "IP", identityParams.IP },
                     { "HostName", identityParams.HostName },
                     { "SystemInfo", identityParams.SystemInfo },
-                    { new DataMapping("IDSession", typeof(int)) }
+                    { new DataMapping("IDSession", typeof(int)), null }
                 };
 
                 // A session row is created before the login details are read, so a user whose

@@ -8,6 +8,7 @@ using JalreZa.Data;
 using JalreZa.Properties;
 using JalreZa.Serialization;
 using JalreZa.Services;
+using PropertyMetadata = JalreZa.Business.FieldManager.PropertyMetadata;
 
 namespace JalreZa.Tools
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 using JalreZa.Business;
-using JalreZa.Core;
+using FieldManager = JalreZa.Business.FieldManager;
 
 namespace JalreZa.Tools;
 

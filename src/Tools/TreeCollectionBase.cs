@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Runtime.Serialization;
 using JalreZa.Business;
-using JalreZa.Core;
 using JalreZa.Data;
 
 namespace JalreZa.Tools;

@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml;
 using JalreZa.Business;
 using JalreZa.Properties;
+using FieldManager = JalreZa.Business.FieldManager;
 
 namespace JalreZa.Validation
 {

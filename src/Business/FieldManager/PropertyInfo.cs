@@ -10,7 +10,7 @@ namespace JalreZa.Business.FieldManager
     /// Describes information about a managed property
     /// exposed by a Core business object property.
     /// </summary>
-    public sealed class PropertyInfo<T> : IPropertyInfo<T>
+    public sealed class PropertyInfo<T> : IPropertyInfo<T>, IComparable
     {
         /// <summary>
         /// Gets the unique name of the property.

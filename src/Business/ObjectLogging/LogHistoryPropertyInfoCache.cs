@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalreZa.Business.FieldManager;
+using PropertyMetadata = JalreZa.Business.FieldManager.PropertyMetadata;
 
 namespace JalreZa.Business.ObjectLogging
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JalreZa.Business.FieldManager;
 using JalreZa.Components;
-using JalreZa.Core;
 using JalreZa.Data;
 using JalreZa.ExceptionReporting;
 using JalreZa.Security;

@@ -60,7 +60,7 @@ namespace JalreZa.Business.ObjectLogging
             {
                 // The dial and the persister are resolved lazily, once, and only if at least one
                 // flagged item exists.
-                opDial = opDial ?? (ObjectPropertyDial)ToolSupport.GetDial(nameof(ObjectPropertyX));
+                opDial = opDial ?? (ObjectPropertyDial)ToolSupport.GetDial("ObjectPropertyX");
                 var entry = opDial.GetEntry("Code", value.ObjectPropertyCode);
                 var valueProvider = entry?.ValueProvider;
                 if (!string.IsNullOrEmpty(valueProvider))
@@ -130,7 +130,7 @@ namespace JalreZa.Business.ObjectLogging
                         { "IDUser", idUser },
                         { "Values", xmlString }
                     };
-                    persister.Execute("pObjectHistoryValueQueue_I", objParameters, 300, suppressReturn: true);
+                    persister.Execute("pObjectHistoryValueQueue_I", objParameters, 300);
                 }
             }
             else
@@ -145,7 +145,7 @@ namespace JalreZa.Business.ObjectLogging
                         { "IDUser", idUser },
                         { "ObjectPropertyValueQueueTable", dt  }
                     };
-                    persister.Execute("pObjectHistoryValueQueue_Direct_I", objParameters, 300, suppressReturn: true);
+                    persister.Execute("pObjectHistoryValueQueue_Direct_I", objParameters, 300);
                 }
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using JalreZa.Business;
-using JalreZa.Core;
 using JalreZa.Data;
 using JalreZa.Transport;
 using JalreZa.Transport.Server;

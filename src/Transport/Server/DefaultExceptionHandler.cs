@@ -40,7 +40,7 @@ namespace JalreZa.Transport.Server
         bool HandleAvalancheException(System.Exception exception, out AvalancheException clientException)
         {
             JalreZa.AvalancheException ce = exception as JalreZa.AvalancheException;
-            if (ce != null && ce.ReportMode == AvalancheHandling.Report)
+            if (ce != null && ce.ReportMode == ExceptionReportMode.Always)
                 ReportException(ce);
             return (clientException = ce) != null;
         }
