@@ -70,6 +70,8 @@ namespace JalreZa.Tests
         /// </summary>
         public static void Ensure()
         {
+            if (ApplicationContext.User == null)
+                Principal.SetToUnauthenticatedIdentity();
         }
 
         /// <summary>
