@@ -56,9 +56,9 @@ namespace JalreZa.Tests
         }
 
         /// <summary>
-        /// A remark that does not make the customer dirty.
+        /// A remark, stored in the remark column, that does not make the customer dirty.
         /// </summary>
-        public static readonly IPropertyInfo<string> NoteProperty = RegisterProperty<string>(p => p.Note, new PropertyMetadata.TrackStatus(false));
+        public static readonly IPropertyInfo<string> NoteProperty = RegisterProperty<string>(p => p.Note, new PropertyMetadata.TrackStatus(false), new PropertyMetadata.Mapping("remark"));
         public string Note
         {
             get { return GetProperty(NoteProperty); }
@@ -124,6 +124,29 @@ namespace JalreZa.Tests
         internal void DeleteChild()
         {
             ServiceProvider.GetService<IPersister>().Execute("pcustomer_d", new DataMap { { "ID", ID } });
+        }
+
+        /// <summary>
+        /// What the data portal told the object, in order.
+        /// </summary>
+        public static readonly System.Collections.Generic.List<string> Hooks = new System.Collections.Generic.List<string>();
+
+        protected override void OnDataPortalInvoke(Transport.DataPortalEventArgs e)
+        {
+            lock (Hooks)
+                Hooks.Add("invoke:" + e.Operation);
+        }
+
+        protected override void OnDataPortalInvokeComplete(Transport.DataPortalEventArgs e)
+        {
+            lock (Hooks)
+                Hooks.Add("complete:" + e.Operation);
+        }
+
+        protected override void OnDataPortalException(Transport.DataPortalEventArgs e, Exception ex)
+        {
+            lock (Hooks)
+                Hooks.Add("exception:" + e.Operation + ":" + ex.Message);
         }
 
         protected override void DataPortalFetch(object criteria)

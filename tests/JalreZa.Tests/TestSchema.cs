@@ -6,8 +6,9 @@ namespace JalreZa.Tests
     public static class TestSchema
     {
         public const string Sql = @"
-CREATE TABLE IF NOT EXISTS customer (
-    id serial PRIMARY KEY, name text NOT NULL, email text, credit numeric, tags text, note text);
+DROP TABLE IF EXISTS customer CASCADE;
+CREATE TABLE customer (
+    id serial PRIMARY KEY, name text NOT NULL, email text, credit numeric, tags text, remark text);
 
 CREATE OR REPLACE FUNCTION pcustomer_s(id int) RETURNS SETOF customer LANGUAGE sql AS $$
     SELECT * FROM customer c WHERE c.id = $1 $$;
@@ -16,11 +17,11 @@ CREATE OR REPLACE FUNCTION pcustomer_list(name text DEFAULT NULL) RETURNS SETOF 
     SELECT * FROM customer c WHERE $1 IS NULL OR c.name LIKE $1 || '%' ORDER BY c.id $$;
 
 CREATE OR REPLACE FUNCTION pcustomer_save(id int DEFAULT NULL, name text DEFAULT NULL, email text DEFAULT NULL,
-    credit numeric DEFAULT NULL, tags text DEFAULT NULL, note text DEFAULT NULL) RETURNS SETOF customer LANGUAGE sql AS $$
-    INSERT INTO customer AS c (id, name, email, credit, tags, note)
+    credit numeric DEFAULT NULL, tags text DEFAULT NULL, remark text DEFAULT NULL) RETURNS SETOF customer LANGUAGE sql AS $$
+    INSERT INTO customer AS c (id, name, email, credit, tags, remark)
     VALUES (COALESCE($1, nextval('customer_id_seq')), $2, $3, $4, $5, $6)
     ON CONFLICT (id) DO UPDATE SET name = EXCLUDED.name, email = EXCLUDED.email, credit = EXCLUDED.credit,
-        tags = EXCLUDED.tags, note = EXCLUDED.note
+        tags = EXCLUDED.tags, remark = EXCLUDED.remark
     RETURNING c.* $$;
 
 CREATE OR REPLACE FUNCTION pcustomer_d(id int) RETURNS void LANGUAGE sql AS $$
