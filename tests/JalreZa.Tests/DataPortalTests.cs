@@ -58,6 +58,7 @@ namespace JalreZa.Tests
             customer.BeginSave((o, e) => saved.SetResult(e));
             var result = await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Null(result.Error);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !customer.IsBusy, 5000));
             Assert.Equal("Saved again", Db.Scalar<string>("SELECT name FROM customer WHERE id = $1", customer.ID));
 
             customer.Delete();
@@ -105,12 +106,12 @@ namespace JalreZa.Tests
         [Fact]
         public void CommandRunsOnTheServerSide()
         {
-            var hooks = TestHost.PortalHooks.Count;
+            var hooks = TestServices.PortalHooks.Count;
             var expected = TimeZoneInfo.ConvertTime(DateTime.UtcNow, DateTimeSupport.CESTTimeZoneInfo);
             var now = DateTimeSupport.CESTNow;
             Assert.InRange((now - expected).TotalSeconds, -5, 5);
             Assert.Equal(now.Date, DateTimeSupport.CESTToday);
-            Assert.Contains("invoke:Execute:DateTimeCommand", TestHost.PortalHooks.Skip(hooks));
+            Assert.Contains("invoke:Execute:DateTimeCommand", TestServices.PortalHooks.Skip(hooks));
         }
 
         [Fact]
@@ -142,7 +143,7 @@ namespace JalreZa.Tests
             try
             {
                 Customer.Hooks.Clear();
-                var hooks = TestHost.PortalHooks.Count;
+                var hooks = TestServices.PortalHooks.Count;
                 var customer = Customer.Get(id);
                 customer.Name = "Hooked too";
                 customer.FailOnSave = true;
@@ -150,7 +151,7 @@ namespace JalreZa.Tests
 
                 Assert.Equal(new[] { "invoke:Fetch", "complete:Fetch", "invoke:Update", "exception:Update:Save failed." }, Customer.Hooks);
                 Assert.Equal(new[] { "invoke:Fetch:Customer", "complete:Fetch:Customer", "invoke:Update:Customer", "exception:Update:Customer" },
-                    TestHost.PortalHooks.Skip(hooks).Where(i => i.EndsWith(":Customer")));
+                    TestServices.PortalHooks.Skip(hooks).Where(i => i.EndsWith(":Customer")));
                 Assert.Equal(new[] { DataPortalOperation.Fetch, DataPortalOperation.Update }, completed.Select(i => i.Operation));
                 Assert.Null(completed[0].Exception);
                 Assert.IsType<DataPortalException>(completed[1].Exception);

@@ -29,41 +29,15 @@ namespace JalreZa.Tests
     /// </summary>
     public static class TestHost
     {
-        public static readonly List<ExceptionReport> Reports = new List<ExceptionReport>();
-        public static readonly List<Exception> HandledTaskExceptions = new List<Exception>();
-        public static readonly List<string> PostAuthenticated = new List<string>();
-        public static readonly List<string> PortalHooks = new List<string>();
-
         static TestHost()
         {
             Db.Execute(TestSchema.Sql);
             Db.Execute("TRUNCATE users, userident, userlogin, sessions, userrole, tooldial, toolmodule, toolpermdial, languagex, countryx, " +
                 "objectpropertyx, toolactivitylog, objecthistoryvaluequeue, customer, treenode RESTART IDENTITY CASCADE");
 
-            var services = new ServiceCollection()
-                .AddPostgresPersistence(PostgresPersister.ConnectionString)
-                .AddSingleton<ISerializationFormatter, MobileFormatter>()
-                .AddSingleton<IIdentityFetcher, IdentityFetcher>()
-                .AddSingleton<IIdentityRoleFetcher, IdentityRoleFetcher>()
-                .AddSingleton<IPostAuthenticator>(new RecordingPostAuthenticator())
-                .AddSingleton<ISessionClientInfo>(new FixedClientInfo())
-                .AddSingleton<IPersisterStatementLogger, PersisterStatementLogger>()
-                .AddSingleton<ISolidDialCache>(SolidDialCache)
-                .AddSingleton<IExceptionReporter>(new RecordingReporter())
-                .AddSingleton<ISerializationCodeFormatter>(new IndentingCodeFormatter())
-                .AddSingleton<IExceptionFormatter, ExceptionFormatter>()
-                .AddSingleton<IExceptionReportFormatter, ExceptionReportFormatter>()
-                .AddSingleton<DefaultExceptionHandler>()
-                .AddSingleton<Transport.Server.IExceptionHandler>(new TimeoutHandler())
-                .AddSingleton<JalreZa.IExceptionHandler>(new RecordingTaskHandler())
-                .AddSingleton<IChangeLogger, ObjectHistoryLogger>()
-                .AddSingleton<IDataPortalTargetService, ObjectHistoryInvoker>()
-                .AddSingleton<IDataPortalTargetService>(new RecordingTargetService());
-            Services.ServiceProvider.Initialize(services.BuildServiceProvider());
-            Threading.Async.SynchronizationContextTaskScheduler = TaskScheduler.Default;
+            TestServices.Join(TestServices.Create());
+            ApplicationContext.ConfigurationManager.SetValue("PrincipalCacheSize", 2);
         }
-
-        public static readonly MemorySolidDialCache SolidDialCache = new MemorySolidDialCache();
 
         /// <summary>
         /// Call first in every test class; the static constructor does the work once.
@@ -94,8 +68,50 @@ namespace JalreZa.Tests
                 return output.Result.Trim();
             }
         }
+    }
 
-        private sealed class RecordingPostAuthenticator : IPostAuthenticator
+    /// <summary>
+    /// The services the tests register, as an application does; scenario processes use them too.
+    /// </summary>
+    public static class TestServices
+    {
+        public static readonly List<ExceptionReport> Reports = new List<ExceptionReport>();
+        public static readonly List<Exception> HandledTaskExceptions = new List<Exception>();
+        public static readonly List<string> PostAuthenticated = new List<string>();
+        public static readonly List<string> PortalHooks = new List<string>();
+
+        public static readonly MemorySolidDialCache SolidDialCache = new MemorySolidDialCache();
+
+        public static IServiceCollection Create()
+        {
+            return new ServiceCollection()
+                .AddPostgresPersistence(PostgresPersister.ConnectionString)
+                .AddSingleton<ISerializationFormatter, MobileFormatter>()
+                .AddSingleton<IIdentityFetcher, IdentityFetcher>()
+                .AddSingleton<IIdentityRoleFetcher, IdentityRoleFetcher>()
+                .AddSingleton<IPostAuthenticator>(new RecordingPostAuthenticator())
+                .AddSingleton<ISessionClientInfo>(new FixedClientInfo())
+                .AddSingleton<IPersisterStatementLogger, PersisterStatementLogger>()
+                .AddSingleton<ISolidDialCache>(SolidDialCache)
+                .AddSingleton<IExceptionReporter>(new RecordingReporter())
+                .AddSingleton<ISerializationCodeFormatter>(new IndentingCodeFormatter())
+                .AddSingleton<IExceptionFormatter, ExceptionFormatter>()
+                .AddSingleton<IExceptionReportFormatter, ExceptionReportFormatter>()
+                .AddSingleton<DefaultExceptionHandler>()
+                .AddSingleton<Transport.Server.IExceptionHandler>(new TimeoutHandler())
+                .AddSingleton<JalreZa.IExceptionHandler>(new RecordingTaskHandler())
+                .AddSingleton<IChangeLogger, ObjectHistoryLogger>()
+                .AddSingleton<IDataPortalTargetService, ObjectHistoryInvoker>()
+                .AddSingleton<IDataPortalTargetService>(new RecordingTargetService());
+        }
+
+        public static void Join(IServiceCollection services)
+        {
+            Services.ServiceProvider.Initialize(services.BuildServiceProvider());
+            Threading.Async.SynchronizationContextTaskScheduler = TaskScheduler.Default;
+        }
+
+        internal sealed class RecordingPostAuthenticator : IPostAuthenticator
         {
             public void PostAuthenticate(ISessionIdentity sessionIdentity)
             {
@@ -106,14 +122,14 @@ namespace JalreZa.Tests
             }
         }
 
-        private sealed class FixedClientInfo : ISessionClientInfo
+        internal sealed class FixedClientInfo : ISessionClientInfo
         {
             public string GetIPAddress() => "127.0.0.1";
             public string GetHostName() => "tests";
             public string GetSystemInfo() => "xunit";
         }
 
-        private sealed class RecordingReporter : IExceptionReporter
+        internal sealed class RecordingReporter : IExceptionReporter
         {
             public void Report(ExceptionReport exceptionReport)
             {
@@ -122,7 +138,7 @@ namespace JalreZa.Tests
             }
         }
 
-        private sealed class IndentingCodeFormatter : ISerializationCodeFormatter
+        internal sealed class IndentingCodeFormatter : ISerializationCodeFormatter
         {
             public string Format(string code) => System.Xml.Linq.XDocument.Parse(code).ToString();
         }
@@ -130,7 +146,7 @@ namespace JalreZa.Tests
         /// <summary>
         /// Turns a TimeoutException on the server into the error the client is told about.
         /// </summary>
-        private sealed class TimeoutHandler : Transport.Server.IExceptionHandler
+        internal sealed class TimeoutHandler : Transport.Server.IExceptionHandler
         {
             public bool HandleException(Exception exception, out AvalancheException clientException)
             {
@@ -139,7 +155,7 @@ namespace JalreZa.Tests
             }
         }
 
-        private sealed class RecordingTaskHandler : JalreZa.IExceptionHandler
+        internal sealed class RecordingTaskHandler : JalreZa.IExceptionHandler
         {
             public bool HandleException(Exception exception, object source)
             {
@@ -149,7 +165,7 @@ namespace JalreZa.Tests
             }
         }
 
-        private sealed class RecordingTargetService : IDataPortalTargetService
+        internal sealed class RecordingTargetService : IDataPortalTargetService
         {
             public void OnInvoke(object target, Transport.DataPortalEventArgs e) => Record("invoke", target, e);
             public void OnInvokeComplete(object target, Transport.DataPortalEventArgs e) => Record("complete", target, e);

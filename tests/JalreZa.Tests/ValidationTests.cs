@@ -197,12 +197,12 @@ namespace JalreZa.Tests
         [Fact]
         public void AnInvalidObjectIsNotSaved()
         {
-            var hooks = TestHost.PortalHooks.Count;
+            var hooks = TestServices.PortalHooks.Count;
             var sample = Sample.New();
             sample.CheckRules();
             var error = Assert.Throws<ValidationException>(() => sample.Save());
             Assert.Equal("Object is not valid and can not be saved.", error.Message);
-            Assert.Equal(hooks, TestHost.PortalHooks.Count);
+            Assert.Equal(hooks, TestServices.PortalHooks.Count);
         }
 
         [Fact]
