@@ -266,6 +266,10 @@ public abstract class TreeBase<T> : DialEntryBase<T>, ITree where T : TreeBase<T
             // forever through repeated sets to the same value.
             if (!IsSelected.Equals(value))
             {
+                // The new value is stored before the cascades run, so an unselected item no
+                // longer counts when its parents check for a selected child.
+                SetProperty(IsSelectedProperty, value);
+
                 var parentDial = ParentDial;
                 if (parentDial is not null && CanWriteProperty(nameof(IsSelected)))
                 {
@@ -302,10 +306,6 @@ public abstract class TreeBase<T> : DialEntryBase<T>, ITree where T : TreeBase<T
                             break;
                     }
                 }
-
-                // The new value is stored only after the cascades have run, so the parent checks
-                // above still see this item's old state.
-                SetProperty(IsSelectedProperty, value);
             }
         }
     }

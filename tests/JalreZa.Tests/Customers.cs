@@ -193,6 +193,11 @@ namespace JalreZa.Tests
             ValidationRules.AddRule(CommonRules.StringRequired, new RuleArgs(StreetProperty));
         }
 
+        public Tools.IDial Lookup(string code)
+        {
+            return GetContainerDial(code);
+        }
+
         public static Address New(string street)
         {
             var address = new Address();

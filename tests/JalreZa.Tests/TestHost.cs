@@ -33,7 +33,7 @@ namespace JalreZa.Tests
         {
             Db.Execute(TestSchema.Sql);
             Db.Execute("TRUNCATE users, userident, userlogin, sessions, userrole, tooldial, toolmodule, toolpermdial, languagex, countryx, " +
-                "objectpropertyx, toolactivitylog, objecthistoryvaluequeue, customer, treenode RESTART IDENTITY CASCADE");
+                "objectpropertyx, toolactivitylog, objecthistoryvaluequeue, customer, treenode, color RESTART IDENTITY CASCADE");
 
             TestServices.Join(TestServices.Create());
             ApplicationContext.ConfigurationManager.SetValue("PrincipalCacheSize", 2);

@@ -36,6 +36,11 @@ CREATE OR REPLACE FUNCTION ptreenode_save(id int, idparent int, code text, name 
 CREATE OR REPLACE FUNCTION ptreenode_d(id int) RETURNS void LANGUAGE sql AS $$
     DELETE FROM treenode t WHERE t.id = $1 $$;
 
+CREATE TABLE IF NOT EXISTS color (id int PRIMARY KEY, code text NOT NULL, name text NOT NULL, hex text, iduser int);
+
+CREATE OR REPLACE FUNCTION pcolor_s() RETURNS SETOF color LANGUAGE sql AS $$
+    SELECT * FROM color WHERE iduser IS NULL ORDER BY id $$;
+
 CREATE OR REPLACE FUNCTION pcustomer_credit(idobject int) RETURNS TABLE (value text) LANGUAGE sql AS $$
     SELECT 'credit ' || c.credit FROM customer c WHERE c.id = $1 $$;
 ";
