@@ -72,7 +72,10 @@ namespace JalreZa.Tests
             set { SetProperty(AddressProperty, value); }
         }
 
-        public LogType LogType => LogType.Single;
+        [NonSerialized]
+        internal LogType _logType = LogType.Single;
+
+        public LogType LogType => _logType;
 
         /// <summary>
         /// A failing save for the tests: the next update throws after the row is written.
@@ -271,6 +274,15 @@ namespace JalreZa.Tests
         public static CustomerList New(LogType logType = LogType.ConstrainedCollection)
         {
             return new CustomerList { _logType = logType };
+        }
+
+        /// <summary>
+        /// Adds the customer as an item logged the way the list is.
+        /// </summary>
+        public void AddLogged(Customer customer)
+        {
+            customer._logType = _logType;
+            Add(customer);
         }
 
         public static CustomerList Get(string namePrefix)

@@ -12,6 +12,8 @@ namespace JalreZa.Tests
         private static readonly Dictionary<string, Func<string[], string>> _scenarios = new Dictionary<string, Func<string[], string>>
         {
             { "authorization", Authorization },
+            { "localtime", LocalTime },
+            { "managers", Managers },
         };
 
         public static int Main(string[] args)
@@ -50,6 +52,57 @@ namespace JalreZa.Tests
                 unlisted = ex.GetType().Name;
             }
             return first + "|" + second + "|" + unlisted;
+        }
+    
+        /// <summary>
+        /// With "UseLocalDateTime", CESTNow is the time of the "TimeZoneId" zone here, and neither
+        /// it nor InitializeAsync calls the data portal.
+        /// </summary>
+        private static string LocalTime(string[] args)
+        {
+            var calls = 0;
+            TestServices.Join(TestServices.Create());
+            ApplicationContext.ConfigurationManager.SetValue("TimeZoneId", args[0]);
+            ApplicationContext.ConfigurationManager.SetValue("UseLocalDateTime", true);
+            DataPortal.DataPortalInvokeComplete += e => calls++;
+            Components.DateTimeSupport.InitializeAsync().Wait();
+            var now = Components.DateTimeSupport.CESTNow;
+            return now.ToString("o", System.Globalization.CultureInfo.InvariantCulture) + "|" + Components.DateTimeSupport.CESTToday.ToString("yyyy-MM-dd") + "|" + calls;
+        }
+
+        /// <summary>
+        /// An application registers its own configuration and context managers before first use.
+        /// </summary>
+        private static string Managers(string[] args)
+        {
+            var services = TestServices.Create();
+            services.Add(new Microsoft.Extensions.DependencyInjection.ServiceDescriptor(typeof(Application.IConfigurationManager), new DictionaryConfiguration()));
+            services.Add(new Microsoft.Extensions.DependencyInjection.ServiceDescriptor(typeof(Application.IContextManager), new GlobalContext()));
+            TestServices.Join(services);
+            Security.Principal.SetToAuthenticatedIdentity(new Security.IdentityData { IsAuthenticated = true, IDSession = 1, UserName = "Scenario" });
+            string user = null;
+            System.Threading.Tasks.Task.Run(() => user = ApplicationContext.User.Identity.Name).Wait();
+            return ApplicationContext.ConfigurationManager.GetValue<string>("Greeting") + "|user:" + user;
+        }
+
+        private sealed class DictionaryConfiguration : Application.IConfigurationManager
+        {
+            private readonly Dictionary<string, object> _values = new Dictionary<string, object> { { "Greeting", "custom:from the application" } };
+
+            public T GetValue<T>(string name) => GetValue(name, Data.EmptyValues.Get<T>());
+            public T GetValue<T>(string name, T defaultValue) => _values.TryGetValue(name, out var value) ? (T)value : defaultValue;
+            public void SetValue<T>(string name, T value) => _values[name] = value;
+        }
+
+        /// <summary>
+        /// One user for the whole process, whatever the thread.
+        /// </summary>
+        private sealed class GlobalContext : Application.IContextManager
+        {
+            private Security.IDefaultPrincipal _user;
+
+            public Security.IDefaultPrincipal GetUser() => _user;
+            public void SetUser(Security.IDefaultPrincipal principal) => _user = principal;
         }
     }
 }
