@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using JalreZa.Tools;
+using JalreZa.Transport;
 using JalreZa.Transport.Client;
 using JalreZa.Transport.Server;
 using Xunit;
@@ -105,6 +106,16 @@ namespace JalreZa.Tests
         }
 
         [Fact]
+        public void DataPortalKeyAndRunLocalChooseTheProxy()
+        {
+            ApplicationContext.DataPortalProxy["Remote"] = typeof(HttpProxy).AssemblyQualifiedName;
+            ApplicationContext.DataPortalUrl["Remote"] = _host.Url;
+            Assert.Equal("Server", Where.Run<Where>().Location);
+            Assert.Equal("Client", Where.Run<LocalWhere>().Location);
+            Assert.Equal("Client", Where.Run<UnkeyedWhere>().Location);
+        }
+
+        [Fact]
         public async Task UnreachableServerGivesProxyException()
         {
             var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -117,5 +128,43 @@ namespace JalreZa.Tests
                 await Assert.ThrowsAsync<DataPortalProxyException>(() => Customer.GetAsync(1));
             }
         }
+    }
+
+    /// <summary>
+    /// A command that reports where it ran; its key sends it to the "Remote" data portal.
+    /// </summary>
+    [Serializable]
+    [DataPortal("Remote")]
+    public class Where : CommandBase<Where>
+    {
+        private static readonly Business.FieldManager.IPropertyInfo<string> LocationProperty = RegisterProperty<string>(p => p.Location);
+        public string Location => ReadProperty(LocationProperty);
+
+        public static C Run<C>() where C : Where, new() => DataPortal.Execute(new C());
+
+        protected override void DataPortalExecute()
+        {
+            LoadProperty(LocationProperty, ApplicationContext.ExecutionLocation.ToString());
+        }
+
+        public Where()
+        {
+        }
+
+        protected Where(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+        {
+        }
+    }
+
+    [Serializable]
+    [RunLocal(DataPortalOperation.Execute)]
+    public sealed class LocalWhere : Where
+    {
+    }
+
+    [Serializable]
+    [DataPortal("")]
+    public sealed class UnkeyedWhere : Where
+    {
     }
 }

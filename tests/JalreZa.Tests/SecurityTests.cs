@@ -104,6 +104,8 @@ namespace JalreZa.Tests
             {
                 Assert.True(Principal.Login("sec-http", "pw3"));
                 Assert.Equal(id, ApplicationContext.User.Identity.IDUser);
+                Tools.ToolActivityLog.ExecuteAsync("HttpUser", "signed in").Wait();
+                Assert.Equal(id, Db.Scalar<int>("SELECT iduser FROM toolactivitylog WHERE toolcode = 'HttpUser'"));
                 Principal.Logout();
                 Assert.False(ApplicationContext.User.Identity.IsAuthenticated);
 
