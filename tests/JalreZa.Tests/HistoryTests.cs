@@ -82,7 +82,7 @@ namespace JalreZa.Tests
             var mark = Mark();
             list = list.Save();
             var ids = list.Select(i => i.ID).ToArray();
-            string Rows(int since) => Since(since).Replace(ids[0] + ":", "A:").Replace(ids[1] + ":", "B:").Replace(":" + User, "");
+            string Rows(int since) => string.Join(";", Since(since).Split(';').Select(i => i.Split(':')).Select(i => (i[0] == ids[0].ToString() ? "A:" : "B:") + i[1]));
             Assert.Equal(added, Rows(mark));
 
             mark = Mark();

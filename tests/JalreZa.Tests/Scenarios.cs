@@ -23,8 +23,9 @@ namespace JalreZa.Tests
         }
 
         /// <summary>
-        /// Reads the rules of Secured under the fetch mode args[0], as first given and after any
-        /// asynchronous fetch, then those of Unlisted, which has no node in the tree.
+        /// Reads the rules of Secured and of Unlisted, which has no node in the tree, under the
+        /// fetch mode args[0]: whether the object was told its rules arrived later, then what it
+        /// allows once they are in.
         /// </summary>
         private static string Authorization(string[] args)
         {
@@ -35,25 +36,30 @@ namespace JalreZa.Tests
                 Security.AuthorizationRules.InitializeAsync().Wait();
 
             var secured = Secured.New();
-            var arrived = new System.Threading.ManualResetEventSlim();
-            secured.PropertyChanged += (s, e) => { if (e.PropertyName == string.Empty) arrived.Set(); };
-            var first = secured.CanReadProperty("Name") + "," + secured.CanReadProperty("Secret");
-            if (args[0] == "Async")
-                arrived.Wait(TimeSpan.FromSeconds(10));
-            var second = secured.CanReadProperty("Name") + "," + secured.CanReadProperty("Secret");
-
-            string unlisted;
+            var arrived = Arrival(secured);
+            secured.CanReadProperty("Name");
+            var result = arrived.Wait(TimeSpan.FromSeconds(args[0] == "Async" ? 10 : 0)) + "|" + secured.CanReadProperty("Name") + "," + secured.CanReadProperty("Secret");
             try
             {
-                unlisted = Unlisted.New().CanReadProperty("Value").ToString();
+                var unlisted = Unlisted.New();
+                arrived = Arrival(unlisted);
+                unlisted.CanReadProperty("Value");
+                arrived.Wait(TimeSpan.FromSeconds(args[0] == "Async" ? 10 : 0));
+                return result + "|" + unlisted.CanReadProperty("Value");
             }
             catch (InvalidOperationException ex)
             {
-                unlisted = ex.GetType().Name;
+                return result + "|" + ex.GetType().Name;
             }
-            return first + "|" + second + "|" + unlisted;
         }
-    
+
+        private static System.Threading.ManualResetEventSlim Arrival(System.ComponentModel.INotifyPropertyChanged target)
+        {
+            var arrived = new System.Threading.ManualResetEventSlim();
+            target.PropertyChanged += (s, e) => { if (e.PropertyName == string.Empty) arrived.Set(); };
+            return arrived;
+        }
+
         /// <summary>
         /// With "UseLocalDateTime", CESTNow is the time of the "TimeZoneId" zone here, and neither
         /// it nor InitializeAsync calls the data portal.

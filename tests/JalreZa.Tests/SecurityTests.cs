@@ -234,8 +234,8 @@ namespace JalreZa.Tests
         }
 
         [Theory]
-        [InlineData("Async", "False,False|True,False|False")]
-        [InlineData("Preloaded", "True,False|True,False|InvalidOperationException")]
+        [InlineData("Async", "True|True,False|True")]
+        [InlineData("Preloaded", "False|True,False|InvalidOperationException")]
         public void AuthorizationRulesFetchModes(string mode, string expected)
         {
             AddPermissionTree("sec-" + mode, "pw7");
