@@ -117,7 +117,8 @@ namespace JalreZa.Stubs.Persistence
                                     row.Add(mapping, FromDatabase(reader.GetValue(column), mapping.Type));
                             if (rows.Count == 0)
                                 foreach (var output in outputs)
-                                    parameters[output] = columns.TryGetValue(output.SourceName, out var column) ? FromDatabase(reader.GetValue(column), output.Type) : parameters[output];
+                                    if (columns.TryGetValue(output.SourceName, out var column))
+                                        parameters[output] = FromDatabase(reader.GetValue(column), output.Type);
                             rows.Add(row);
                         }
                     }
@@ -162,11 +163,19 @@ namespace JalreZa.Stubs.Persistence
                     .ToDictionary(column => column.ColumnName, column => row.IsNull(column) ? null : row[column]));
                 return new NpgsqlParameter(name, NpgsqlDbType.Jsonb) { Value = JsonSerializer.Serialize(rows) };
             }
-            if (value == null || EmptyValues.TryGet(value.GetType(), out var empty) && value.Equals(empty))
+            if (IsNull(value))
                 return new NpgsqlParameter(name, DBNull.Value);
             if (value.GetType().IsEnum)
                 value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
             return new NpgsqlParameter(name, value);
+        }
+
+        /// <summary>
+        /// A null, or the empty value of its type, stands for NULL in the database.
+        /// </summary>
+        internal static bool IsNull(object value)
+        {
+            return value == null || EmptyValues.TryGet(value.GetType(), out var empty) && value.Equals(empty);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace JalreZa.Stubs.Persistence
     {
         public string FormatValue(object value)
         {
-            if (value == null || EmptyValues.TryGet(value.GetType(), out var empty) && value.Equals(empty))
+            if (PostgresPersister.IsNull(value))
                 return "NULL";
             switch (value)
             {

@@ -129,19 +129,14 @@ namespace JalreZa.Business.FieldManager
         /// </summary>
         public IFieldData LoadFieldData<P>(IPropertyInfo<P> propertyInfo, P value)
         {
-            var field = GetOrCreateFieldData(propertyInfo);
-            if (field is IFieldData<P> typedField)
-                typedField.Value = value;
-            else
-                field.Value = value;
+            var field = SetFieldData(propertyInfo, value);
             field.MarkClean();
             return field;
         }
 
         public IFieldData LoadFieldData(IPropertyInfo propertyInfo, object value)
         {
-            var field = GetOrCreateFieldData(propertyInfo);
-            field.Value = value;
+            var field = SetFieldData(propertyInfo, value);
             field.MarkClean();
             return field;
         }
