@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using JalreZa.Business.FieldManager;
 
 namespace JalreZa.Validation
@@ -22,6 +25,16 @@ namespace JalreZa.Validation
         {
             get { return _decorations.TryGetValue(key, out var value) ? value : null; }
             set { _decorations[key] = value; }
+        }
+
+        /// <summary>
+        /// The property name and the decorations in key order, so that registrations of one rule
+        /// method on one property that differ in their decorations get rule names of their own.
+        /// </summary>
+        public override string ToString()
+        {
+            return PropertyName + "?" + string.Join("&", _decorations.OrderBy(i => i.Key, StringComparer.Ordinal)
+                .Select(i => i.Key + "=" + (i.Value is IPropertyInfo propertyInfo ? propertyInfo.Name : Convert.ToString(i.Value, CultureInfo.InvariantCulture))));
         }
     }
 }

@@ -25,6 +25,14 @@ namespace JalreZa.Validation
         public RuleSeverity Severity { get; private set; }
 
         /// <summary>
+        /// The part of the rule name that comes from the arguments: the property name.
+        /// </summary>
+        public override string ToString()
+        {
+            return PropertyName;
+        }
+
+        /// <summary>
         /// The name shown in rule messages: the friendly name, else the property name.
         /// </summary>
         public static string GetPropertyName(RuleArgs e)

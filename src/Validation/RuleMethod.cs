@@ -16,7 +16,7 @@ namespace JalreZa.Validation
             _handler = handler;
             RuleArgs = args;
             Priority = priority;
-            RuleName = string.Format("rule://{0}/{1}", handler.Method.Name, args.PropertyName);
+            RuleName = string.Format("rule://{0}/{1}", handler.Method.Name, args);
         }
 
         public int Priority { get; private set; }
@@ -44,7 +44,7 @@ namespace JalreZa.Validation
             _handler = handler;
             _args = args;
             Priority = priority;
-            RuleName = string.Format("rule://{0}/{1}", handler.Method.Name, args.PropertyName);
+            RuleName = string.Format("rule://{0}/{1}", handler.Method.Name, args);
         }
 
         public int Priority { get; private set; }

@@ -78,8 +78,8 @@ namespace JalreZa.Validation
         #region Rule registration
 
         /// <summary>
-        /// Rules are shared by every object of the target's type, so a handler bound to an
-        /// instance is refused.
+        /// Rules are shared by every object of the target's type, so an instance method of the
+        /// target's type is refused.
         /// </summary>
         public void AddRule(RuleHandler handler, RuleArgs args, int priority = 0)
         {
@@ -98,7 +98,7 @@ namespace JalreZa.Validation
 
         private void AddRule(Delegate handler, IRuleMethod rule)
         {
-            if (handler.Target != null)
+            if (!handler.Method.IsStatic && handler.Method.DeclaringType.IsInstanceOfType(_target))
                 throw new ArgumentException(Resources.InvalidRuleMethodException, nameof(handler));
             SharedValidationRules.AddRule(_target.GetType(), rule);
         }

@@ -134,6 +134,28 @@ namespace JalreZa.Tests
         }
 
         [Fact]
+        public void TwoRulesOfOneMethodOnOnePropertyKeepTheirOwnResults()
+        {
+            var sample = Sample.New();
+            sample.Tag = "abc1";
+            var broken = sample.BrokenRulesCollection.GetBrokenRules("Tag").Single();
+            Assert.Contains("^[A-Z]", broken.RuleName);
+            Assert.Equal(broken.RuleName, sample.Clone().BrokenRulesCollection.GetBrokenRules("Tag").Single().RuleName);
+            sample.Tag = "Abc1";
+            Assert.Equal("", Broken(sample, "Tag"));
+        }
+
+        [Fact]
+        public void LambdaRulesRunAndInstanceMethodsOfTheTargetAreRefused()
+        {
+            var sample = Sample.New();
+            sample.Tag = "A b1";
+            Assert.Equal("Tag has a space.", Broken(sample, "Tag"));
+            var error = Assert.Throws<ArgumentException>(() => new Refusing());
+            Assert.StartsWith("Invalid rule method (instance methods of the target object not allowed).", error.Message);
+        }
+
+        [Fact]
         public void CustomRulesRunInPriorityOrder()
         {
             var sample = Sample.New();
@@ -271,6 +293,8 @@ namespace JalreZa.Tests
         public string Remark { get { return GetProperty(RemarkProperty); } set { SetProperty(RemarkProperty, value); } }
         public static readonly IPropertyInfo<string> LoginProperty = RegisterProperty<string>(p => p.Login);
         public string Login { get { return GetProperty(LoginProperty); } set { SetProperty(LoginProperty, value); } }
+        public static readonly IPropertyInfo<string> TagProperty = RegisterProperty<string>(p => p.Tag);
+        public string Tag { get { return GetProperty(TagProperty); } set { SetProperty(TagProperty, value); } }
 
         protected override void AddBusinessRules()
         {
@@ -293,6 +317,9 @@ namespace JalreZa.Tests
             ValidationRules.AddRule<Sample, CodeRuleArgs>(CodePrefix, new CodeRuleArgs(CodeProperty, "A"), 0);
             ValidationRules.AddRule(RemarkTodo, new RuleArgs(RemarkProperty, RuleSeverity.Warning));
             ValidationRules.AddRule(LoginFree, new AsyncRuleArgs(LoginProperty));
+            ValidationRules.AddRule(CommonRules.RegExMatch, new CommonRules.RegExRuleArgs(TagProperty, "^[A-Z]"));
+            ValidationRules.AddRule(CommonRules.RegExMatch, new CommonRules.RegExRuleArgs(TagProperty, @"\d$"));
+            ValidationRules.AddRule<Sample, RuleArgs>((t, e) => t.Tag?.Contains(' ') == true ? RuleResult.Failure("Tag has a space.") : RuleResult.Success, new RuleArgs(TagProperty));
         }
 
         private static RuleResult CodePrefix(Sample target, CodeRuleArgs e)
@@ -332,6 +359,26 @@ namespace JalreZa.Tests
 
         private Sample(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+        }
+    }
+
+    /// <summary>
+    /// An object that registers an instance method of its own as a rule.
+    /// </summary>
+    [Serializable]
+    public sealed class Refusing : BusinessBase<Refusing>
+    {
+        public static readonly IPropertyInfo<string> NameProperty = RegisterProperty<string>(p => p.Name);
+        public string Name { get { return GetProperty(NameProperty); } set { SetProperty(NameProperty, value); } }
+
+        protected override void AddBusinessRules()
+        {
+            ValidationRules.AddRule(NameRequired, new RuleArgs(NameProperty));
+        }
+
+        private RuleResult NameRequired(object target, RuleArgs e)
+        {
+            return string.IsNullOrEmpty(Name) ? RuleResult.Failure("Name is required.") : RuleResult.Success;
         }
     }
 }
