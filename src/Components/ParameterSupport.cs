@@ -24,7 +24,7 @@ namespace JalreZa.Components
 
 			var matchCollection = _parametersRegex.Matches(parameterString);
 
-			// Duplicated names appear once per occurrence.
+			// Duplicated names appear once per occurrence; GetParameters takes each name once.
 			return matchCollection.Cast<Match>().Select(i => i.Value).ToArray();
 		}
 
@@ -35,7 +35,7 @@ namespace JalreZa.Components
 
 			var matchCollection = _parametersRegex.Matches(parameterString);
 
-			return matchCollection.Cast<Match>().ToParameterMap(i => i.Value, i => GetEntry(i.Value));
+			return matchCollection.Cast<Match>().Select(i => i.Value).Distinct().ToParameterMap(i => i, GetEntry);
 		}
 
 		public static ParameterMap GetParameters(string[] parameterNames)
@@ -43,7 +43,7 @@ namespace JalreZa.Components
 			if (parameterNames == null)
 				throw new ArgumentNullException(nameof(parameterNames));
 
-			return parameterNames.ToParameterMap(i => i, GetEntry);
+			return parameterNames.Distinct().ToParameterMap(i => i, GetEntry);
 		}
 
 		public static string ReplaceParameters(string parameterString)

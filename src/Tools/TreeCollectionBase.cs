@@ -434,6 +434,8 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
 
     private void UpdateNewBranchTreeInfo(C item, C? parent)
     {
+        // The parent's level and sort are read below, so they must be calculated first.
+        EnsureTreeInfo();
         var idParentItemParent = parent == null ? int.MinValue : parent.ID;
         // Read before the item is re-parented, so n is the current number of siblings and the item
         // is placed after them.

@@ -5,8 +5,8 @@
 //
 //   dotnet JalreZa.Stubs.PortalHost.dll <url> [directory ...]
 //
-// <url> is a loopback prefix such as http://localhost:5320/portal/. Each directory is searched for
-// the assemblies of the business classes that arrive by assembly-qualified name. The database is
+// <url> is a loopback prefix such as http://localhost:5320/portal/. The assemblies of each
+// directory, the application's business classes among them, are loaded at the start. The database is
 // the one of the persistence stand-in (setting JALREZA_CONNECTION).
 using System;
 using System.IO;
@@ -31,6 +31,11 @@ namespace JalreZa.Stubs.PortalHost
             var directories = args.Skip(1).ToArray();
             AssemblyLoadContext.Default.Resolving += (context, name) =>
                 directories.Select(i => Path.Combine(i, name.Name + ".dll")).Where(File.Exists).Select(context.LoadFromAssemblyPath).FirstOrDefault();
+            // A real portal server has the application's assemblies loaded, so a class named by its
+            // full name alone, such as a dial's BOType, is found; the host's own assemblies stay.
+            foreach (var file in directories.SelectMany(i => Directory.GetFiles(i, "*.dll")))
+                if (!File.Exists(Path.Combine(AppContext.BaseDirectory, Path.GetFileName(file))))
+                    AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(file));
 
             var services = new ServiceCollection()
                 .AddPostgresPersistence(PostgresPersister.ConnectionString)

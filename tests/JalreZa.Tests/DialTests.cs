@@ -40,6 +40,7 @@ namespace JalreZa.Tests
                 Db.AddDial("Colors", dial, "SELECT * FROM color WHERE iduser IS NULL ORDER BY id");
                 Db.AddDial("ColorsProc", dial, "pcolor_s", "PROC");
                 Db.AddDial("MyColors", dial, "SELECT * FROM color WHERE iduser = [@IDUser@] ORDER BY id");
+                Db.AddDial("SharedColors", dial, "SELECT * FROM color WHERE iduser = [@IDUser@] OR name = 'Shared with ' || [@IDUser@] ORDER BY id");
                 Db.AddDial("AppColors", typeof(ColorDial).FullName, "SELECT * FROM color ORDER BY id");
                 Db.AddDial("Expiring", dial, "SELECT * FROM color WHERE id >= 100 ORDER BY id");
                 Db.AddDial("Solid", dial, "SELECT * FROM color WHERE iduser IS NULL ORDER BY id", clientCache: true);
@@ -90,6 +91,16 @@ namespace JalreZa.Tests
             ToolSupport.GetDial("Colors");
             DialCache.ClearDials();
             Assert.Equal(0, DialCache.DialsCount);
+        }
+
+        [Fact]
+        public void APlaceholderNamedTwiceIsFilledEachTime()
+        {
+            var id = Db.AddUser("dial-twice", "pw");
+            Db.Execute("INSERT INTO color (id, code, name, iduser) VALUES (20, 'T', 'Mine', $1), (21, 'S', 'Shared with ' || $1, -1)", id);
+            Assert.True(Principal.Login("dial-twice", "pw"));
+            Assert.Equal("T,S", Codes(ToolSupport.GetDial("SharedColors")));
+            Assert.Equal(new[] { "IDUser" }, ParameterSupport.GetParameters("[@IDUser@] [@IDUser@]").Keys);
         }
 
         [Fact]
@@ -152,6 +163,16 @@ namespace JalreZa.Tests
         }
 
         [Fact]
+        public void ApplicationDialClassesComeOverTheHost()
+        {
+            using (_host.UseHttp())
+            {
+                DialCache.RemoveDial("AppColors");
+                Assert.Equal("#0f0", ((ColorDial)ToolSupport.GetDial("AppColors"))["G"].Hex);
+            }
+        }
+
+        [Fact]
         public void PreloadLoadsTheMarkedDials()
         {
             DialCache.ClearDials();
@@ -205,7 +226,9 @@ namespace JalreZa.Tests
         {
             var tree = TestTree.Get("Tree");
             tree.Add(TestNode.New(6, 5, "B1"));
+            Assert.Equal((1, "0000100000"), (tree.GetItem(6).Level, tree.GetItem(6).Sort));
             tree.ChangeParent(tree.GetItem(3), 5);
+            Assert.Equal((1, "0000100001"), (tree.GetItem(3).Level, tree.GetItem(3).Sort));
             Assert.Equal(new[] { 3, 6 }.OrderBy(i => i), tree.GetChildItems(5).Select(i => i.ID).OrderBy(i => i));
             tree.Remove(tree.GetItem(2));
             Assert.Null(tree.GetItem(4));
