@@ -77,7 +77,9 @@ namespace JalreZa.Tests
         }
 
         /// <summary>
-        /// An application registers its own configuration and context managers before first use.
+        /// An application registers its own configuration and context managers before first use;
+        /// with one user per process, the caller sees what LoginAsync and LogoutAsync (signing in
+        /// as args[0] with password args[1]) leave, and so does the post-authenticator.
         /// </summary>
         private static string Managers(string[] args)
         {
@@ -88,7 +90,11 @@ namespace JalreZa.Tests
             Security.Principal.SetToAuthenticatedIdentity(new Security.IdentityData { IsAuthenticated = true, IDSession = 1, UserName = "Scenario" });
             string user = null;
             System.Threading.Tasks.Task.Run(() => user = ApplicationContext.User.Identity.Name).Wait();
-            return ApplicationContext.ConfigurationManager.GetValue<string>("Greeting") + "|user:" + user;
+            var failed = Security.Principal.LoginAsync(Security.IdentityType.LOGIN, args[0], "wrong").Result + ":" + ApplicationContext.User.Identity.IsAuthenticated;
+            var signedIn = Security.Principal.LoginAsync(Security.IdentityType.LOGIN, args[0], args[1]).Result + ":" + ApplicationContext.User.Identity.Name;
+            Security.Principal.LogoutAsync().Wait();
+            return ApplicationContext.ConfigurationManager.GetValue<string>("Greeting") + "|user:" + user + "|" + failed + "|" + signedIn +
+                "|" + ApplicationContext.User.Identity.IsAuthenticated + "|" + string.Join(",", TestServices.PostAuthenticated);
         }
 
         private sealed class DictionaryConfiguration : Application.IConfigurationManager

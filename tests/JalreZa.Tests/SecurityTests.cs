@@ -82,7 +82,7 @@ namespace JalreZa.Tests
         }
 
         [Fact]
-        public async Task LogoutEndsTheSession()
+        public void LogoutEndsTheSession()
         {
             Db.AddUser("sec-bob", "pw2");
             Assert.True(Principal.Login("sec-bob", "pw2"));
@@ -90,10 +90,6 @@ namespace JalreZa.Tests
             Principal.Logout();
             Assert.False(ApplicationContext.User.Identity.IsAuthenticated);
             Assert.Equal(new[] { "UnknownIdentity:False" }, TestServices.PostAuthenticated);
-
-            Assert.True(await Principal.LoginAsync(IdentityType.LOGIN, "sec-bob", "pw2"));
-            await Principal.LogoutAsync();
-            Assert.False(ApplicationContext.User.Identity.IsAuthenticated);
         }
 
         [Fact]

@@ -204,7 +204,9 @@ namespace JalreZa.Tests
         [Fact]
         public void ApplicationOwnManagersAreUsedWhenRegisteredFirst()
         {
-            Assert.Equal("custom:from the application|user:Scenario", TestHost.RunScenario("managers"));
+            Db.AddUser("util-grace", "pw");
+            Assert.Equal("custom:from the application|user:Scenario|False:False|True:util-grace Full|False|UnknownIdentity:False,util-grace Full:True,UnknownIdentity:False",
+                TestHost.RunScenario("managers", "util-grace", "pw"));
         }
     }
 }
