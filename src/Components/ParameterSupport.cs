@@ -33,9 +33,7 @@ namespace JalreZa.Components
 			if (parameterString == null)
 				throw new ArgumentNullException(nameof(parameterString));
 
-			var matchCollection = _parametersRegex.Matches(parameterString);
-
-			return matchCollection.Cast<Match>().Select(i => i.Value).Distinct().ToParameterMap(i => i, GetEntry);
+			return GetParameters(GetParameterNames(parameterString));
 		}
 
 		public static ParameterMap GetParameters(string[] parameterNames)
