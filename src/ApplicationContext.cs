@@ -42,11 +42,11 @@ namespace JalreZa
             get
             {
                 // The first caller resolves from the service provider and the result is kept for
-                // the life of the process; the check is not locked, so two threads may each
-                // resolve an instance before one is stored.
+                // the life of the process; two threads may each resolve an instance, but only the
+                // first one stored is kept and returned to both.
                 if (_configurationManager == null)
                 {
-                    _configurationManager = ServiceProvider.GetService<IConfigurationManager>() ?? new ConfigurationManager();
+                    System.Threading.Interlocked.CompareExchange(ref _configurationManager, ServiceProvider.GetService<IConfigurationManager>() ?? new ConfigurationManager(), null);
                 }
                 return _configurationManager;
             }
@@ -63,7 +63,7 @@ namespace JalreZa
                 // service provider after this first read is never picked up.
                 if (_contextManager != null)
                     return _contextManager;
-                _contextManager = ServiceProvider.GetService<IContextManager>() ?? new ContextManager();
+                System.Threading.Interlocked.CompareExchange(ref _contextManager, ServiceProvider.GetService<IContextManager>() ?? new ContextManager(), null);
                 return _contextManager;
             }
         }
@@ -203,7 +203,10 @@ namespace JalreZa
                     if (key == null)
                         key = string.Empty;
                     T result;
-                    if (!_values.TryGetValue(key, out result))
+                    bool found;
+                    lock (_values)
+                        found = _values.TryGetValue(key, out result);
+                    if (!found)
                     {
                         bool isDefault = string.IsNullOrEmpty(key);
                         string configSettingName = isDefault ? _settingName : $"{_settingName}[{key}]";
@@ -212,9 +215,9 @@ namespace JalreZa
                         // unset, so it is neither cached nor returned in place of the default.
                         if (!(value == null || EmptyValues.TryGet(out T empty) && value.Equals(empty)))
                         {
-                            // Only writes take the lock; the TryGetValue above runs without it, so
-                            // concurrent readers may both load the same value and the later write
-                            // simply replaces the earlier one.
+                            // The lock is not held while the value loads, so concurrent readers
+                            // may both load the same value and the later write simply replaces
+                            // the earlier one.
                             lock (_values)
                                 _values[key] = result = value;
                         }

@@ -124,8 +124,9 @@ namespace JalreZa
         /// </remarks>
         /// <param name="source">Source exception.</param>
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public AvalancheException(Exception source) : this(source.Message, (source as AvalancheException)?.ErrorCode, ExceptionReportMode.Never)
+        public AvalancheException(Exception source) : this(source.Message, source, (source as AvalancheException)?.ReportMode ?? ExceptionReportMode.Never)
         {
+            ErrorCode = (source as AvalancheException)?.ErrorCode;
         }
 
         /// <summary>

@@ -367,14 +367,14 @@ namespace JalreZa
                 DataPortal.BeginUpdate<T>(this,
                   (o, e) =>
                   {
-                      // Inside the completion handler, OnSaved and the callback both run before
-                      // MarkIdle. While the callback runs, the list still reports IsBusy as true.
+                      // MarkIdle runs first, so OnSaved and the callback see the list idle, may
+                      // save it again, and a throw from either cannot leave it busy.
+                      MarkIdle();
+
                       OnSaved(e.Object, e.Error, e.UserState);
 
                       if (callback != null)
                           callback(e.Object, new DataPortalResult<T>(e.Object, e.Error, e.UserState));
-
-                      MarkIdle();
                   });
             }
             else

@@ -55,9 +55,9 @@ namespace JalreZa
 			if (Value != null)
 			{
 				info.AddValue("Value", Value);
-				// Only the full name is stored, not the assembly-qualified one. Type.GetType then
-				// searches only the calling assembly and the core library.
-				info.AddValue("ValueType", Value.GetType().FullName);
+				// The assembly-qualified name is stored, so Type.GetType also finds a type of
+				// another assembly, such as an application enum.
+				info.AddValue("ValueType", Value.GetType().AssemblyQualifiedName);
 			}
 		}
 	}

@@ -109,9 +109,9 @@ namespace JalreZa
                         TypeCode tc;
                         // Other prefixes are read as TypeCode names. An unknown prefix leaves the
                         // whole raw value, prefix included, as a string. Conversion uses the
-                        // current culture.
+                        // invariant culture, so "1.5" reads the same on every machine.
                         if (Enum.TryParse(convType, out tc))
-                            value = Convert.ChangeType(convValue, tc);
+                            value = Convert.ChangeType(convValue, tc, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
 

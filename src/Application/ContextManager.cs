@@ -9,7 +9,7 @@
 
    /// <summary>
    /// Set during construction, so only async flows from the constructing context start with this
-   /// principal; others see null.
+   /// principal; others get an unauthenticated principal until they set a user.
    /// </summary>
    private AsyncLocal<IDefaultPrincipal> _user = new AsyncLocal<IDefaultPrincipal>
    {
@@ -18,7 +18,7 @@
 
    public IDefaultPrincipal GetUser()
    {
-    return _user.Value;
+    return _user.Value ?? Security.Principal.UnauthenticatedPrincipal();
    }
 
    public void SetUser(IDefaultPrincipal principal)

@@ -53,13 +53,17 @@ namespace JalreZa.Business
       // get positive ids counting up (1, 2, …), so ids made on each side never collide. At
       // long.MinValue or long.MaxValue the counter restarts at -1 or 1. The static field belongs
       // to each closed BusinessBase<T>, so every T has its own sequence.
-      if (ApplicationContext.ExecutionLocation != ApplicationContext.ExecutionLocations.Server)
-        _lastUniqueID = _lastUniqueID == long.MinValue ? -1L : _lastUniqueID - 1L;
-      else
-        _lastUniqueID = _lastUniqueID == long.MaxValue ? 1L : _lastUniqueID + 1L;
-      // This id is what EqualsByUniqueID compares, and OnGetState/OnSetState carry it across
-      // serialization.
-      _uniqueID = _lastUniqueID;
+      // The lock keeps two threads from taking the same id.
+      lock (_uniqueIDLock)
+      {
+        if (ApplicationContext.ExecutionLocation != ApplicationContext.ExecutionLocations.Server)
+          _lastUniqueID = _lastUniqueID == long.MinValue ? -1L : _lastUniqueID - 1L;
+        else
+          _lastUniqueID = _lastUniqueID == long.MaxValue ? 1L : _lastUniqueID + 1L;
+        // This id is what EqualsByUniqueID compares, and OnGetState/OnSetState carry it across
+        // serialization.
+        _uniqueID = _lastUniqueID;
+      }
       InitializeBusinessRules();
     }
 
@@ -989,13 +993,14 @@ namespace JalreZa.Business
         DataPortal.BeginUpdate<T>(this,
           (o, e) =>
           {
-            // OnSaved and the callback run before MarkIdle, so they still see this object as busy.
-            // This holds even when e.Error is set.
+            // MarkIdle runs first, so OnSaved and the callback see this object idle, may save it
+            // again, and a throw from either cannot leave it busy. This holds even when e.Error is
+            // set.
+            MarkIdle();
             OnSaved(e.Object, e.Error, e.UserState);
             if (callback != null)
               callback.Invoke(e.Object,
                 new DataPortalResult<T>(e.Object, e.Error, e.UserState));
-            MarkIdle();
           });
       }
       else
@@ -2233,6 +2238,7 @@ namespace JalreZa.Business
     #region  Private Fields
 
     private static long _lastUniqueID;
+    private static readonly object _uniqueIDLock = new object();
     private long _uniqueID;
 
     #endregion

@@ -105,8 +105,8 @@ namespace JalreZa.Security
         public static void SetToAuthenticatedIdentity(IdentityData identityData)
         {
             if (identityData == null) throw new ArgumentNullException(nameof(identityData));
-            // Outside "Avalanche" authentication the principal gets a null identity.
-            ApplicationContext.User = new Principal(ApplicationContext.AuthenticationType != "Avalanche" ? null : JalreZa.Security.Identity.Get(identityData));
+            // Outside "Avalanche" authentication the principal gets the unauthenticated identity.
+            ApplicationContext.User = new Principal(ApplicationContext.AuthenticationType != "Avalanche" ? JalreZa.Security.Identity.UnauthenticatedIdentity() : JalreZa.Security.Identity.Get(identityData));
         }
 
         public static void SetToUnauthenticatedIdentity()

@@ -202,8 +202,8 @@ namespace JalreZa.Tools
 
     public virtual String DisplayText
     {
-      // ToString is called on the looked-up value, so a null value throws here.
-      get { return this.GetPropertyValue(this.ParentDial?.DisplayMember).ToString(); }
+      // A null looked-up value gives empty text.
+      get { return this.GetPropertyValue(this.ParentDial?.DisplayMember)?.ToString() ?? string.Empty; }
     }
 
     #endregion //DisplayText

@@ -127,14 +127,15 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
                 EnsureTreeInfo();
 
                 // Items one level below the expand level stay visible, as the children of the last
-                // expanded level. int.MaxValue is kept as it is so that adding 1 cannot overflow.
-                var expandLevelInternal = _expandLevel == int.MaxValue ? int.MaxValue : _expandLevel + 1;
+                // expanded level. int.MaxValue is kept as it is so that adding 1 cannot overflow,
+                // and -1 stands for all levels.
+                var expandLevelInternal = _expandLevel == int.MaxValue || _expandLevel == -1 ? int.MaxValue : _expandLevel + 1;
                 foreach (var child in Items)
                 {
                     child._visible = child._level <= expandLevelInternal;
                     // With an expand level of 1, levels 0 to 2 are visible and levels 2 and up are
                     // collapsed.
-                    child._collapsed = child._level > _expandLevel;
+                    child._collapsed = _expandLevel != -1 && child._level > _expandLevel;
                 }
 
                 RaiseCollectionChangedReset();
@@ -412,9 +413,9 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
             // sort gives tree order.
             item._sort = sort + n.ToString().PadLeft(SortWidth, '0');
             item._visible = parent == null || !parent._collapsed;
-            // Items deeper than the expand level start collapsed. Visibility comes from the
-            // parent's collapsed flag, which was set one call earlier.
-            item._collapsed = level > _expandLevel;
+            // Items deeper than the expand level start collapsed, none at -1. Visibility comes
+            // from the parent's collapsed flag, which was set one call earlier.
+            item._collapsed = _expandLevel != -1 && level > _expandLevel;
             n++;
 
             FillTreeInfo(item, level, item._sort);
@@ -445,7 +446,7 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
         item.Level = parent == null ? 0 : parent._level + 1;
         item.Sort = (parent == null ? "" : parent._sort) + n.ToString().PadLeft(SortWidth, '0');
         item.Visible = true;
-        if (item._level > _expandLevel)
+        if (_expandLevel != -1 && item._level > _expandLevel)
         {
             item.Collapsed = true;
         }
@@ -650,8 +651,10 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
         }
 
         item.ID = newID;
-        // The item dictionary is keyed by ID, so it has to be rebuilt after the ID changes.
+        // The item dictionary and the position cache are keyed by ID, so they have to be rebuilt
+        // after the ID changes.
         FillItemsDictionary();
+        ClearItemIndexesDictionary();
     }
 
     private static int CompareItemsBySort(C? x, C? y)

@@ -985,7 +985,7 @@ namespace JalreZa.Validation
                 value = string.Empty;
             }
 
-            if (string.IsNullOrEmpty(value))
+            if (string.IsNullOrEmpty(value) && nullOption != RegExRuleArgs.NullResultOptions.ConvertToEmptyString)
             {
                 success = nullOption == RegExRuleArgs.NullResultOptions.ReturnTrue;
             }
@@ -1208,8 +1208,8 @@ namespace JalreZa.Validation
             else
             {
                 // What counts as empty for non-string T depends on the analyzers registered with
-                // Data.EmptyValues.
-                emptyBool = mPropertyValue.Equals(emptyValue);
+                // Data.EmptyValues; a null value is always empty.
+                emptyBool = mPropertyValue == null || mPropertyValue.Equals(emptyValue);
             }
             if (emptyBool)
             {
@@ -1495,14 +1495,15 @@ namespace JalreZa.Validation
 
             if (!string.IsNullOrEmpty(propertyValue))
             {
-                foreach (char ch in propertyValue)
+                for (int i = 0; i < propertyValue.Length; i++)
                 {
-                    // XmlConvert.IsXmlChar tests one UTF-16 code unit at a time.
-                    if (!XmlConvert.IsXmlChar(ch))
+                    char ch = propertyValue[i];
+                    // XmlConvert.IsXmlChar tests one UTF-16 code unit at a time, so both halves of
+                    // a surrogate pair are let through here.
+                    if (!XmlConvert.IsXmlChar(ch) && !char.IsSurrogatePair(propertyValue, i) && !(i > 0 && char.IsSurrogatePair(propertyValue, i - 1)))
                     {
-                        // The loop stops at the first invalid character, and any earlier copy of
-                        // it would have failed first. So IndexOf returns the current position.
-                        int lastIndex = propertyValue.IndexOf(ch);
+                        // The loop stops at the first invalid character.
+                        int lastIndex = i;
                         int row = 1;
                         int col = lastIndex + 1;   // positions are one-based
                         if (lastIndex > 0)

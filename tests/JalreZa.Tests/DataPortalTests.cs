@@ -77,10 +77,19 @@ namespace JalreZa.Tests
             customer.Name = "Failing";
             customer.FailOnSave = true;
             var saved = new TaskCompletionSource<DataPortalResult<Customer>>();
-            customer.BeginSave((o, e) => saved.SetResult(e));
+            customer.BeginSave((o, e) => { saved.SetResult(e); throw new InvalidOperationException("Callback failed."); });
             var result = await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.IsType<DataPortalException>(result.Error);
             Assert.True(System.Threading.SpinWait.SpinUntil(() => !customer.IsBusy, 5000));
+
+            var list = CustomerList.New();
+            var added = Customer.New();
+            added.Name = "BusyList";
+            list.Add(added);
+            var busyInCallback = new TaskCompletionSource<bool>();
+            list.BeginSave((o, e) => { busyInCallback.SetResult(list.IsBusy); throw new InvalidOperationException("Callback failed."); });
+            Assert.False(await busyInCallback.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !list.IsBusy, 5000));
         }
 
         [Fact]

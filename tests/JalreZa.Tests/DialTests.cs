@@ -139,6 +139,9 @@ namespace JalreZa.Tests
             var withNull = cached.GetClone(true, i => i.Code != "G");
             Assert.Equal("R,B,", Codes(withNull));
             Assert.Equal((int.MinValue, "(none)"), (withNull[2].ID, withNull[2].DisplayText));
+            var unnamed = withNull.GetNewEntry();
+            unnamed.SetPropertyValue("Name", null);
+            Assert.Equal("", unnamed.DisplayText);
         }
 
         [Fact]
@@ -203,6 +206,10 @@ namespace JalreZa.Tests
             Assert.True(leaf.Visible && tree.GetItem(2).Visible);
             tree.ExpandLevel = 0;
             Assert.True(tree.GetItem(2).Visible && tree.GetItem(2).Collapsed && !leaf.Visible);
+            tree.ExpandLevel = -1;
+            Assert.True(leaf.Visible && !leaf.Collapsed && !tree.GetItem(2).Collapsed);
+            tree.FillTreeInfo();
+            Assert.True(leaf.Visible && !leaf.Collapsed);
             tree.ExpandAll();
             Assert.True(leaf.Visible);
 
@@ -219,6 +226,9 @@ namespace JalreZa.Tests
             Assert.Equal(new[] { 3, 4 }, tree.Where(i => i.IsSelected).Select(i => i.ID));
             Assert.False(tree.GetItem(1).IsSelectable);
 
+            var index = tree.IndexOfFast(tree.GetItem(5));
+            tree.GetItem(5).Renumber(50);
+            Assert.Equal(index, tree.IndexOfFast(tree.GetItem(50)));
         }
 
         [Fact]
@@ -227,6 +237,9 @@ namespace JalreZa.Tests
             var tree = TestTree.Get("Tree");
             tree.Add(TestNode.New(6, 5, "B1"));
             Assert.Equal((1, "0000100000"), (tree.GetItem(6).Level, tree.GetItem(6).Sort));
+            tree.ExpandLevel = -1;
+            tree.Add(TestNode.New(7, 6, "B1a"));
+            Assert.False(tree.GetItem(7).Collapsed);
             tree.ChangeParent(tree.GetItem(3), 5);
             Assert.Equal((1, "0000100001"), (tree.GetItem(3).Level, tree.GetItem(3).Sort));
             Assert.Equal(new[] { 3, 6 }.OrderBy(i => i), tree.GetChildItems(5).Select(i => i.ID).OrderBy(i => i));
@@ -234,7 +247,7 @@ namespace JalreZa.Tests
             Assert.Null(tree.GetItem(4));
             tree = tree.Save();
 
-            Assert.Equal("1:,3:5,5:,6:5", Db.Scalar<string>("SELECT string_agg(id || ':' || coalesce(idparent::text, ''), ',' ORDER BY id) FROM treenode"));
+            Assert.Equal("1:,3:5,5:,6:5,7:6", Db.Scalar<string>("SELECT string_agg(id || ':' || coalesce(idparent::text, ''), ',' ORDER BY id) FROM treenode"));
             Assert.False(tree.IsDirty);
         }
 
@@ -331,6 +344,8 @@ namespace JalreZa.Tests
         }
 
         internal static TestNode Get(DataMap map) => new TestNode(map);
+
+        public void Renumber(int id) => UpdateIDAndReferences(id);
 
         protected override void Update()
         {

@@ -42,7 +42,8 @@ namespace JalreZa.Tests
                 "  spaced \r\n line\u0001 ", string.Empty, null,
                 new DateTime(2026, 12, 13, 10, 11, 12, DateTimeKind.Utc), new DateTime(2026, 12, 13, 10, 11, 12, 345, DateTimeKind.Local), DateTime.MinValue,
                 new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.FromHours(1)), TimeSpan.FromMilliseconds(1500), Guid.NewGuid(),
-                IdentityType.GOOGLE, typeof(Dictionary<string, int[]>), new byte[] { 0, 1, 255 }, new[] { 1, 2, 3 }, new List<string> { "a", null }
+                IdentityType.GOOGLE, typeof(Dictionary<string, int[]>), new byte[] { 0, 1, 255 }, new[] { 1, 2, 3 }, new List<string> { "a", null },
+                new Parameter("options", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             };
             var copy = RoundTrip(values);
             Assert.Equal(values.Length, copy.Length);

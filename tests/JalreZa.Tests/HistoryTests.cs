@@ -188,7 +188,7 @@ namespace JalreZa.Tests
             Login();
             var reports = TestServices.Reports.Count;
             var notFound = Assert.Throws<DataPortalException>(() => Customer.Get(-2));
-            Assert.Equal("NotFound", ((AvalancheException)notFound.InnerException).ErrorCode);
+            Assert.Equal(("NotFound", ExceptionReportMode.Always), (((AvalancheException)notFound.InnerException).ErrorCode, ((AvalancheException)notFound.InnerException).ReportMode));
             Assert.Equal("The requested object was not found.", TestServices.Reports.Skip(reports).Single().ExceptionInfo.Message);
 
             var timeout = Assert.Throws<DataPortalException>(() => Audited.Get("timeout"));
@@ -197,7 +197,8 @@ namespace JalreZa.Tests
             Assert.Equal("Quiet", ((AvalancheException)quiet.InnerException).ErrorCode);
             Assert.Equal(reports + 1, TestServices.Reports.Count);
 
-            Assert.Throws<DataPortalException>(() => Audited.Get("other"));
+            var other = Assert.Throws<DataPortalException>(() => Audited.Get("other"));
+            Assert.IsType<NotSupportedException>(other.InnerException.InnerException);
             Assert.Equal("Other failure.", TestServices.Reports.Last().ExceptionInfo.Message);
         }
 

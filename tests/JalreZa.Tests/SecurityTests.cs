@@ -50,9 +50,14 @@ namespace JalreZa.Tests
             Assert.False(Principal.Login(IdentityType.PIN, "0000", null));
             Assert.Equal("UnknownIdentity", ApplicationContext.User.Identity.Name);
 
+            var elsewhere = new IdentityData { IsAuthenticated = true, IDUser = id, IDSession = identity.IDSession, UserName = "sec-ada" };
+            Principal.SetToAuthenticatedIdentity(elsewhere);
             ApplicationContext.ConfigurationManager.SetValue("Authentication", "Windows");
             try
             {
+                Principal.SetToAuthenticatedIdentity(elsewhere);
+                Assert.False(ApplicationContext.User.Identity.IsAuthenticated);
+                Principal.Logout();
                 Assert.False(Principal.Login("sec-ada", "pw1"));
             }
             finally
@@ -79,6 +84,11 @@ namespace JalreZa.Tests
             identity.IDStock = 4;
             Assert.Equal((3, 4), (identity.IDBranch, identity.IDStock));
             Assert.False(ApplicationContext.User.IsInRole("Admin"));
+
+            Task<IDefaultPrincipal> unflowed;
+            using (System.Threading.ExecutionContext.SuppressFlow())
+                unflowed = Task.Run(() => ApplicationContext.User);
+            Assert.False(unflowed.Result.Identity.IsAuthenticated);
         }
 
         [Fact]

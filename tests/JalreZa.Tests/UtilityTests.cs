@@ -81,6 +81,8 @@ namespace JalreZa.Tests
             Assert.Equal((object)5, map["id"]);
             Assert.Equal(("x", "a&b=c", "(Nope)y", (object)true), (map["name"], map["text"], map["odd"], map["when"]));
             Assert.Throws<ArgumentOutOfRangeException>(() => ParameterMap.Parse("novalue"));
+            using (CultureSupport.GetCultureBlock("cs"))
+                Assert.Equal((object)1.5m, ParameterMap.Parse("rate=(Decimal)1.5")["rate"]);
             Assert.Throws<ArgumentException>(() => map.CheckRequired("id", "missing"));
 
             Principal.SetToAuthenticatedIdentity(new IdentityData { IsAuthenticated = true, IDUser = 4, IDSession = 40, IDBranch = 8 });

@@ -105,6 +105,11 @@ namespace JalreZa.Tests
             Assert.Equal("Ean is not a well-formed Code 39 bar code.", Broken(sample, "Ean"));
             sample.Ean = "ABC-12";
             Assert.Equal("", Broken(sample, "Ean"));
+
+            sample.Note = "abc";
+            Assert.Equal("Note does not match the required pattern.", Broken(sample, "Note"));
+            sample.Note = null;
+            Assert.Equal("Note is required.", Broken(sample, "Note"));
         }
 
         [Fact]
@@ -115,6 +120,10 @@ namespace JalreZa.Tests
             Assert.Equal("Xml contains a character that is not allowed in XML (row 2, column 2).", Broken(sample, "Xml"));
             sample.Xml = "ab\r\nc";
             Assert.Equal("", Broken(sample, "Xml"));
+            sample.Xml = "ab\r\nc\U0001F600";
+            Assert.Equal("", Broken(sample, "Xml"));
+            sample.Xml = "\U0001F600\ud83d";
+            Assert.Equal("Xml contains a character that is not allowed in XML (row 1, column 3).", Broken(sample, "Xml"));
 
             sample.Legacy = "Žluťoučký kůň";
             Assert.Equal("", Broken(sample, "Legacy"));
@@ -295,6 +304,8 @@ namespace JalreZa.Tests
         public string Login { get { return GetProperty(LoginProperty); } set { SetProperty(LoginProperty, value); } }
         public static readonly IPropertyInfo<string> TagProperty = RegisterProperty<string>(p => p.Tag);
         public string Tag { get { return GetProperty(TagProperty); } set { SetProperty(TagProperty, value); } }
+        public static readonly IPropertyInfo<string> NoteProperty = RegisterProperty<string>(p => p.Note);
+        public string Note { get { return GetProperty(NoteProperty); } set { SetProperty(NoteProperty, value); } }
 
         protected override void AddBusinessRules()
         {
@@ -319,6 +330,8 @@ namespace JalreZa.Tests
             ValidationRules.AddRule(LoginFree, new AsyncRuleArgs(LoginProperty));
             ValidationRules.AddRule(CommonRules.RegExMatch, new CommonRules.RegExRuleArgs(TagProperty, "^[A-Z]"));
             ValidationRules.AddRule(CommonRules.RegExMatch, new CommonRules.RegExRuleArgs(TagProperty, @"\d$"));
+            ValidationRules.AddRule(CommonRules.ValueRequired<string>, new RuleArgs(NoteProperty));
+            ValidationRules.AddRule(CommonRules.RegExMatch, new CommonRules.RegExRuleArgs(NoteProperty, "^$|^[A-Z]", CommonRules.RegExRuleArgs.NullResultOptions.ConvertToEmptyString));
             ValidationRules.AddRule<Sample, RuleArgs>((t, e) => t.Tag?.Contains(' ') == true ? RuleResult.Failure("Tag has a space.") : RuleResult.Success, new RuleArgs(TagProperty));
         }
 
