@@ -67,7 +67,7 @@ namespace JalreZa.Tests
         }
 
         [Fact]
-        public void IdentityVerifiedElsewhereCarriesItsData()
+        public async Task IdentityVerifiedElsewhereCarriesItsData()
         {
             var data = new IdentityData { IsAuthenticated = true, IDUser = 5, IDSession = 50, IDOwner = 1, IDBranch = 2, UserName = "Elsewhere" };
             data.CustomData["Lang"] = "cs";
@@ -88,7 +88,7 @@ namespace JalreZa.Tests
             Task<IDefaultPrincipal> unflowed;
             using (System.Threading.ExecutionContext.SuppressFlow())
                 unflowed = Task.Run(() => ApplicationContext.User);
-            Assert.False(unflowed.Result.Identity.IsAuthenticated);
+            Assert.False((await unflowed).Identity.IsAuthenticated);
         }
 
         [Fact]
