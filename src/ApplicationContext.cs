@@ -87,8 +87,7 @@ namespace JalreZa
         {
             get
             {
-                string value = ConfigurationManager.GetValue<string>("Authentication", "Avalanche");
-                return value;
+                return ConfigurationManager.GetValue<string>("Authentication", "Avalanche");
             }
         }
         /// <summary>

@@ -457,8 +457,8 @@ namespace JalreZa
         {
             // The fetch mappings come from the child properties registered for C, through
             // IPersistableList.
-            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>((IPersistableList)this);
-            Fetch(connectionStringCode, procedureName, timeout, mappings, (DataMap)null, getChild);
+            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>(this);
+            Fetch(connectionStringCode, procedureName, timeout, mappings, null, getChild);
         }
 
         /// <summary>
@@ -467,7 +467,7 @@ namespace JalreZa
         protected void Fetch(string connectionStringCode, string procedureName, int timeout, ICriteria criteria, Func<DataMap, C> getChild)
         {
             DataMap parameters = criteria.GetParameters();
-            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>((IPersistableList)this);
+            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>(this);
             Fetch(connectionStringCode, procedureName, timeout, mappings, parameters, getChild);
         }
 
@@ -476,7 +476,7 @@ namespace JalreZa
         /// </summary>
         protected void Fetch(string connectionStringCode, string procedureName, int timeout, DataMap parameters, Func<DataMap, C> getChild)
         {
-            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>((IPersistableList)this);
+            DataMapping[] mappings = DataMapper.GetMappings<Business.FieldManager.PropertyMetadata.Fetch>(this);
             Fetch(connectionStringCode, procedureName, timeout, mappings, parameters, getChild);
         }
 

@@ -13,7 +13,7 @@
    /// </summary>
    private AsyncLocal<IDefaultPrincipal> _user = new AsyncLocal<IDefaultPrincipal>
    {
-    Value = (IDefaultPrincipal)Security.Principal.UnauthenticatedPrincipal()
+    Value = Security.Principal.UnauthenticatedPrincipal()
    };
 
    public IDefaultPrincipal GetUser()

@@ -107,8 +107,7 @@ namespace JalreZa.Business
         {
             // The new entry has no loaded fields, so every getter returns its registered default
             // until values are loaded.
-            var returnValue = new ObjectPropertyDialEntry();
-            return returnValue;
+            return new ObjectPropertyDialEntry();
         }
 
         /// <summary>

@@ -174,8 +174,7 @@ namespace JalreZa.Tools
       
       // Returns null when the type or method cannot be found, which the caller turns into "not
       // found".
-      var result = methodInfo?.Invoke(null, args) as IDial;
-      return result;
+      return methodInfo?.Invoke(null, args) as IDial;
     }
 
     private static async Task<IDial> GetReflectedAsync(

@@ -663,8 +663,7 @@ public abstract class TreeBase<T> : DialEntryBase<T>, ITree where T : TreeBase<T
         {
             // The null-forgiving operator does not stop a null result; null comes back when the
             // item has no collection.
-            var items = ChildItems!;
-            return items;
+            return ChildItems!;
         }
     }
 

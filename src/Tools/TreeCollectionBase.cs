@@ -174,8 +174,7 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
         _items = new Dictionary<int, ITree>(Items.Count);
         foreach (var child in Items)
         {
-            var nChild = (ITree)child;
-            _items.Add(nChild.ID, nChild);
+            _items.Add(child.ID, child);
         }
     }
 
@@ -637,7 +636,7 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
 
     void ITreeCollection<C>.UpdateIDAndReferences(C item, int newID)
     {
-        UpdateIDAndReferences((TreeBase<C>)item, newID);
+        UpdateIDAndReferences(item, newID);
     }
 
     private void UpdateIDAndReferences(TreeBase<C> item, int newID)
@@ -771,8 +770,7 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
 
     ITree[]? ITreeCollection.GetChildItems(int idParent)
     {
-        var items = GetChildItems(idParent);
-        return items;
+        return GetChildItems(idParent);
     }
 
     int ITreeCollection.IndexOf(ITree item)
