@@ -94,7 +94,7 @@ namespace JalreZa.Business
         // The cached rules belong to one principal, compared by reference. When
         // ApplicationContext.User is swapped for another object, the cache is dropped and rebuilt
         // for the new user.
-        if ((object)ApplicationContext.User != (object)_lastPrincipal)
+        if (ApplicationContext.User != _lastPrincipal)
         {
           _authorizationRules = null;
           _lastPrincipal = ApplicationContext.User;
@@ -1782,14 +1782,14 @@ namespace JalreZa.Business
     {
       // Messages of every severity are included, for this object and, through IDataMessageInfo,
       // recursively for its children.
-      var bro = _validationRules?.GetBrokenRules()?.Select(i => new MessageInfo(i.Description, i.Severity)) ??
+      var messages = _validationRules?.GetBrokenRules()?.Select(i => new MessageInfo(i.Description, i.Severity)) ??
         Enumerable.Empty<MessageInfo>();
       var childrenMessages = HasFieldManager
           ? FieldManager.GetChildren<IBusinessObject>().OfType<IDataMessageInfo>() ?? Enumerable.Empty<IDataMessageInfo>()
         : Enumerable.Empty<IDataMessageInfo>();
       // Union drops messages that compare equal, so identical messages from different objects
       // appear once.
-      return bro.Union(
+      return messages.Union(
         childrenMessages.SelectMany(i => i.GetAllMessages()));
     }
 

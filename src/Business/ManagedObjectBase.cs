@@ -240,9 +240,9 @@ namespace JalreZa.Business
         /// </summary>
         protected Object ReadProperty(IPropertyInfo propertyInfo)
         {
-            var tmpData = FieldManager.GetFieldData(propertyInfo);
-            if (tmpData != null)
-                return tmpData.Value;
+            var data = FieldManager.GetFieldData(propertyInfo);
+            if (data != null)
+                return data.Value;
 
             return propertyInfo.DefaultValue;
         }

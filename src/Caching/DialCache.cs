@@ -143,8 +143,7 @@ namespace JalreZa.Caching
             }
 
             var parameters = GetDialParameters(toolDial, code);
-            var dial = GetDial(code, parameters);
-            return dial;
+            return GetDial(code, parameters);
         }
 
         public static async Task<IDial> GetDialAsync(string code)
@@ -161,8 +160,7 @@ namespace JalreZa.Caching
             }
 
             var parameters = GetDialParameters(toolDial, code);
-            var dial = await GetDialAsync(code, parameters);
-            return dial;
+            return await GetDialAsync(code, parameters);
         }
 
         /// <summary>
@@ -626,17 +624,17 @@ namespace JalreZa.Caching
 
             if (toolDialEntry != null)
             {
-                var result2 = toolDialEntry.Timestamp;
+                var timestamp = toolDialEntry.Timestamp;
                 _dialTimestampsLock.EnterWriteLock();
                 try
                 {
-                    _dialTimestamps[code] = result2;
+                    _dialTimestamps[code] = timestamp;
                 }
                 finally
                 {
                     _dialTimestampsLock.ExitWriteLock();
                 }
-                return result2;
+                return timestamp;
             }
             else
             {

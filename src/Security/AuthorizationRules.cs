@@ -156,8 +156,8 @@ namespace JalreZa.Security
         {
             if (toolPermTreeParent != null)
             {
-                Dictionary<string, PropertyRule> dictionary1 = new Dictionary<string, PropertyRule>();
-                Dictionary<string, bool> dictionary2 = new Dictionary<string, bool>();
+                Dictionary<string, PropertyRule> propertyRules = new Dictionary<string, PropertyRule>();
+                Dictionary<string, bool> methodRules = new Dictionary<string, bool>();
 
                 foreach (var entry in toolPermTreeCollection.GetChildItems(toolPermTreeParent.ID, true))
                 {
@@ -173,7 +173,7 @@ namespace JalreZa.Security
                     {
                         // Type 101 is a method rule. A repeated name in one subtree makes Add
                         // throw.
-                        case 101: { dictionary2.Add(code, toolPermStock); break; };
+                        case 101: { methodRules.Add(code, toolPermStock); break; };
                         // Type 102 is a property accessor named "operation_property", e.g.
                         // "set_Price" sets the write flag of "Price". A name without "_" makes
                         // Substring throw.
@@ -183,8 +183,8 @@ namespace JalreZa.Security
                                 string operation = code.Substring(0, index);
                                 code = code.Substring(index + 1);
 
-                                if (!dictionary1.TryGetValue(code, out PropertyRule rule))
-                                    dictionary1.Add(code, rule = new PropertyRule());
+                                if (!propertyRules.TryGetValue(code, out PropertyRule rule))
+                                    propertyRules.Add(code, rule = new PropertyRule());
 
                                 // Operations other than get and set are ignored, leaving the new
                                 // rule at its allow-all defaults.
@@ -200,8 +200,8 @@ namespace JalreZa.Security
                 }
 
                 // Both dictionaries are assigned only after they are fully built.
-                _propertyRules = dictionary1;
-                _methodRules = dictionary2;
+                _propertyRules = propertyRules;
+                _methodRules = methodRules;
             }
             else
             {

@@ -1019,8 +1019,8 @@ namespace JalreZa.Validation
             FieldManager.IPropertyInfo first = args.PropertyInfo;
             FieldManager.IPropertyInfo second = args.PropertyInfo2;
             // Both properties must hold exactly T, because GetPropertyValue unboxes them.
-            T mPropertyValue = GetPropertyValue<T>(target, first);
-            T cPropertyValue = GetPropertyValue<T>(target, second);
+            T firstValue = GetPropertyValue<T>(target, first);
+            T secondValue = GetPropertyValue<T>(target, second);
 
             // Empty means whatever Data.EmptyValues reports for T. When either side equals it, the
             // comparison is skipped and the rule passes.
@@ -1029,12 +1029,12 @@ namespace JalreZa.Validation
             Operator op = args.Operator;
 
             // comparison doesn't make sense if either value is empty
-            if (mPropertyValue.Equals(emptyValue) || cPropertyValue.Equals(emptyValue))
+            if (firstValue.Equals(emptyValue) || secondValue.Equals(emptyValue))
             {
                 return RuleResult.Success;
             }
 
-            int compareToResult = mPropertyValue.CompareTo(cPropertyValue);
+            int compareToResult = firstValue.CompareTo(secondValue);
 
             bool success = true;
             // An Operator value outside the four named members leaves success true, so the rule
@@ -1077,18 +1077,18 @@ namespace JalreZa.Validation
             CompareRuleArgs args = (CompareRuleArgs) e;
             FieldManager.IPropertyInfo first = args.PropertyInfo;
             FieldManager.IPropertyInfo second = args.PropertyInfo2;
-            T? mPropertyValue = GetPropertyValue<T?>(target, first);
-            T? cPropertyValue = GetPropertyValue<T?>(target, second);
+            T? firstValue = GetPropertyValue<T?>(target, first);
+            T? secondValue = GetPropertyValue<T?>(target, second);
             Operator op = args.Operator;
 
             // If either side is null the rule passes; required checks belong to
             // NullableValueRequired.
-            if (!mPropertyValue.HasValue || !cPropertyValue.HasValue)
+            if (!firstValue.HasValue || !secondValue.HasValue)
             {
                 return RuleResult.Success;
             }
 
-            int compareToResult = mPropertyValue.Value.CompareTo(cPropertyValue.Value);
+            int compareToResult = firstValue.Value.CompareTo(secondValue.Value);
 
             bool success = true;
             // Same mapping as Compare: the primary value is on the left of the operator.
@@ -1194,13 +1194,13 @@ namespace JalreZa.Validation
         /// </remarks>
         public static RuleResult ValueRequired<T>(object target, RuleArgs e) where T : IComparable
         {
-            T mPropertyValue = GetPropertyValue<T>(target, e.PropertyInfo);
+            T propertyValue = GetPropertyValue<T>(target, e.PropertyInfo);
             T emptyValue = Data.EmptyValues.Get<T>();
             bool emptyBool = false;
             // Strings are tested for whitespace rather than for equality with the registered empty
             // value, so "   " fails. A value type boxes to a non-string here and takes the
             // equality branch.
-            string str = ((object) mPropertyValue) as string;
+            string str = propertyValue as string;
             if (str != null)
             {
                 emptyBool = string.IsNullOrWhiteSpace(str);
@@ -1209,7 +1209,7 @@ namespace JalreZa.Validation
             {
                 // What counts as empty for non-string T depends on the analyzers registered with
                 // Data.EmptyValues; a null value is always empty.
-                emptyBool = mPropertyValue == null || mPropertyValue.Equals(emptyValue);
+                emptyBool = propertyValue == null || propertyValue.Equals(emptyValue);
             }
             if (emptyBool)
             {
@@ -1232,9 +1232,9 @@ namespace JalreZa.Validation
         /// </remarks>
         public static RuleResult NullableValueRequired<T>(object target, RuleArgs e) where T : struct
         {
-            T? mPropertyValue = GetPropertyValue<T?>(target, e.PropertyInfo);
+            T? propertyValue = GetPropertyValue<T?>(target, e.PropertyInfo);
             // Only null fails; a default value such as 0 passes.
-            if (!mPropertyValue.HasValue)
+            if (!propertyValue.HasValue)
             {
                 return RuleResult.Failure(string.Format(Resources.ValueRequiredRule, RuleArgs.GetPropertyName(e)));
             }
@@ -1259,7 +1259,7 @@ namespace JalreZa.Validation
         public static RuleResult EanWellFormed(object target, RuleArgs e)
         {
             EanRuleArgs args = (EanRuleArgs) e;
-            string mPropertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
+            string propertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
             // The bar code type property must hold a boxed int, because it is unboxed as int.
             int iDBarCodeType = GetPropertyValue<int>(target, args.IDBarCodeTypePropertyInfo);
             bool success = true;
@@ -1273,7 +1273,7 @@ namespace JalreZa.Validation
                 default:
                     // Each accepted length must also carry a correct check digit in its last
                     // position.
-                    success = EanWellFormed(mPropertyValue, new[] {8, 10, 12, 13, 14});
+                    success = EanWellFormed(propertyValue, new[] {8, 10, 12, 13, 14});
                     if (!success)
                     {
                         failureMessage = string.Format(Resources.EanWellFormedRule, RuleArgs.GetPropertyName(e));
@@ -1281,7 +1281,7 @@ namespace JalreZa.Validation
                     break;
                 // 1D Code type (code39)
                 case 2:
-                    success = Code39WellFormed(mPropertyValue);
+                    success = Code39WellFormed(propertyValue);
                     if (!success)
                     {
                         failureMessage = string.Format(Resources.Code39WellFormedRule, RuleArgs.GetPropertyName(e));
@@ -1391,11 +1391,11 @@ namespace JalreZa.Validation
         public static RuleResult BankAccountWellFormed(object target, RuleArgs e)
         {
             BankAccountParts parts = (BankAccountParts) ((DecoratedRuleArgs) e)["Parts"];
-            string mPropertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
+            string propertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
             bool success = true;
             // Null and empty values pass; pair this rule with StringRequired when the account is
             // mandatory.
-            if (!string.IsNullOrEmpty(mPropertyValue))
+            if (!string.IsNullOrEmpty(propertyValue))
             {
                 string expressionString = null;
                 switch (parts)
@@ -1420,7 +1420,7 @@ namespace JalreZa.Validation
                 // combination, such as Number | Code, leaves the pattern null, and the Regex
                 // constructor throws on a null pattern.
                 Regex bankAccountRegEx = new Regex(expressionString);
-                var match = bankAccountRegEx.Match(mPropertyValue);
+                var match = bankAccountRegEx.Match(propertyValue);
                 if (match.Success)
                 {
                     // For Prefix alone the prefix group is mandatory in the pattern. For
@@ -1545,8 +1545,8 @@ namespace JalreZa.Validation
         /// <returns>A <see cref="RuleResult"/> indicating the success of the rule.</returns>
         public static RuleResult NonUnicodeCharacters(object target, RuleArgs e)
         {
-            string mPropertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
-            if (!string.IsNullOrEmpty(mPropertyValue))
+            string propertyValue = GetPropertyValue<string>(target, e.PropertyInfo);
+            if (!string.IsNullOrEmpty(propertyValue))
             {
                 try
                 {
@@ -1559,27 +1559,27 @@ namespace JalreZa.Validation
                     var we8mswin1250 = Encoding.GetEncoding(1250, new EncoderExceptionFallback(), new DecoderExceptionFallback());
 
                     // This would raise the exception - see https://msdn.microsoft.com/en-us/library/system.text.encoderexceptionfallback(v=vs.110).aspx
-                    Encoding.Convert(utf8, we8mswin1250, utf8.GetBytes(mPropertyValue));
+                    Encoding.Convert(utf8, we8mswin1250, utf8.GetBytes(propertyValue));
                 }
-                catch (EncoderFallbackException e2)
+                catch (EncoderFallbackException ex)
                 {
-                    // The exception's Index is read as a character position in mPropertyValue and
+                    // The exception's Index is read as a character position in propertyValue and
                     // turned into a row and column. The row and column are computed the same way
                     // as in ValidXmlCharacters.
-                    int lastIndex = e2.Index;
+                    int lastIndex = ex.Index;
                     int row = 1;
                     int col = lastIndex + 1;  // positions are one-based
                     if (lastIndex > 0)
                     {
                         // Only CRLF pairs before the failing character count as row breaks. The
                         // column is measured from the character after the last such pair.
-                        int lastIndexCR = mPropertyValue.IndexOf("\r\n", 0, lastIndex);
+                        int lastIndexCR = propertyValue.IndexOf("\r\n", 0, lastIndex);
                         int currentIndexCR = lastIndexCR;
                         while (currentIndexCR >= 0)
                         {
                             ++row;
                             lastIndexCR = currentIndexCR;
-                            currentIndexCR = mPropertyValue.IndexOf("\r\n", currentIndexCR + 2, lastIndex - currentIndexCR - 2);
+                            currentIndexCR = propertyValue.IndexOf("\r\n", currentIndexCR + 2, lastIndex - currentIndexCR - 2);
                         }
                         if (lastIndexCR >= 0)
                         {

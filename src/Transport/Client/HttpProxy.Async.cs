@@ -27,9 +27,9 @@ namespace JalreZa.Transport.Client
       try
       {
         var request = new CreateRequest(objectType, criteria, context);
-        var obj1 = Serialize(request);
+        var buffer = Serialize(request);
         var client = GetClient();
-        using (var httpRequest = GetRequest("create", obj1))
+        using (var httpRequest = GetRequest("create", buffer))
         using (var httpResponse = await client.SendAsync(httpRequest).ConfigureAwait(false))
         {
           // Must run before EnsureSuccessStatusCode. Otherwise a 401 would surface as
@@ -39,8 +39,8 @@ namespace JalreZa.Transport.Client
           httpResponse.EnsureSuccessStatusCode();
           // The request buffer is no longer needed, so the variable is reused for the compressed
           // response body.
-          obj1 = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-          response = Deserialize(obj1);
+          buffer = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+          response = Deserialize(buffer);
         }
       }
 
@@ -90,15 +90,15 @@ namespace JalreZa.Transport.Client
       {
         // Same steps as CreateAsync. The operation name "fetch" in the query string selects the
         // server handler.
-        var obj1 = Serialize(new FetchRequest(objectType, criteria, context));
+        var buffer = Serialize(new FetchRequest(objectType, criteria, context));
         var client = GetClient();
-        using (var httpRequest = GetRequest("fetch", obj1))
+        using (var httpRequest = GetRequest("fetch", buffer))
         using (var httpResponse = await client.SendAsync(httpRequest).ConfigureAwait(false))
         {
           httpResponse.CheckUnauthorizedStatusCode();
           httpResponse.EnsureSuccessStatusCode();
-          obj1 = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-          response = Deserialize(obj1);
+          buffer = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+          response = Deserialize(buffer);
 
         }
       }
@@ -136,15 +136,15 @@ namespace JalreZa.Transport.Client
       {
         // The command object travels with its criteria. The returned result carries the properties
         // marked to be returned.
-        var obj1 = Serialize(new ExecuteRequest(obj, criteria, context));
+        var buffer = Serialize(new ExecuteRequest(obj, criteria, context));
         var client = GetClient();
-        using (var httpRequest = GetRequest("execute", obj1))
+        using (var httpRequest = GetRequest("execute", buffer))
         using (var httpResponse = await client.SendAsync(httpRequest).ConfigureAwait(false))
         {
           httpResponse.CheckUnauthorizedStatusCode();
           httpResponse.EnsureSuccessStatusCode();
-          obj1 = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-          response = Deserialize(obj1);
+          buffer = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+          response = Deserialize(buffer);
         }
       }
       catch (AvalancheException ex) when (ex.ErrorCode == "Unauthorized")
@@ -179,15 +179,15 @@ namespace JalreZa.Transport.Client
       {
         // The whole business object is serialized, so the request size grows with the object
         // graph.
-        var obj1 = Serialize(new UpdateRequest(obj, context));
+        var buffer = Serialize(new UpdateRequest(obj, context));
         var client = GetClient();
-        using (var httpRequest = GetRequest("update", obj1))
+        using (var httpRequest = GetRequest("update", buffer))
         using (var httpResponse = await client.SendAsync(httpRequest).ConfigureAwait(false))
         {
           httpResponse.CheckUnauthorizedStatusCode();
           httpResponse.EnsureSuccessStatusCode();
-          obj1 = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-          response = Deserialize(obj1);
+          buffer = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+          response = Deserialize(buffer);
         }
       }
       catch (AvalancheException ex) when (ex.ErrorCode == "Unauthorized")
@@ -224,15 +224,15 @@ namespace JalreZa.Transport.Client
       {
         // Same steps as CreateAsync, with operation "delete".
         var request = new DeleteRequest(objectType, criteria, context);
-        var obj1 = Serialize(request);
+        var buffer = Serialize(request);
         var client = GetClient();
-        using (var httpRequest = GetRequest("delete", obj1))
+        using (var httpRequest = GetRequest("delete", buffer))
         using (var httpResponse = await client.SendAsync(httpRequest).ConfigureAwait(false))
         {
           httpResponse.CheckUnauthorizedStatusCode();
           httpResponse.EnsureSuccessStatusCode();
-          obj1 = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-          response = Deserialize(obj1);
+          buffer = await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+          response = Deserialize(buffer);
         }
       }
       catch (AvalancheException ex) when (ex.ErrorCode == "Unauthorized")

@@ -39,10 +39,10 @@ namespace JalreZa.Transport.Server
 
         bool HandleAvalancheException(System.Exception exception, out AvalancheException clientException)
         {
-            JalreZa.AvalancheException ce = exception as JalreZa.AvalancheException;
-            if (ce != null && ce.ReportMode == ExceptionReportMode.Always)
-                ReportException(ce);
-            return (clientException = ce) != null;
+            JalreZa.AvalancheException avalancheException = exception as JalreZa.AvalancheException;
+            if (avalancheException != null && avalancheException.ReportMode == ExceptionReportMode.Always)
+                ReportException(avalancheException);
+            return (clientException = avalancheException) != null;
         }
 
         void ReportException(System.Exception exception)
