@@ -638,8 +638,8 @@ namespace JalreZa
         /// </summary>
         public event EventHandler<ChildChangedEventArgs> ChildChanged
         {
-            add { _childChangedHandlers = (EventHandler<ChildChangedEventArgs>)System.Delegate.Combine(_childChangedHandlers, value); }
-            remove { _childChangedHandlers = (EventHandler<ChildChangedEventArgs>)System.Delegate.Remove(_childChangedHandlers, value); }
+            add { _childChangedHandlers += value; }
+            remove { _childChangedHandlers -= value; }
         }
 
         /// <summary>
@@ -947,17 +947,16 @@ namespace JalreZa
 
             while (self != null)
             {
-                var returnValue = self.GetParent();
+                var parentBO = self.GetParent();
                 // The search returns the nearest ancestor of type P. The list itself is never
                 // checked, only its parents.
-                if (returnValue is P)
+                if (parentBO is P)
                 {
-                    var result = (P)returnValue;
-                    parent = result;
+                    parent = (P)parentBO;
                     return true;
                 }
                 else
-                    self = returnValue as IChild;
+                    self = parentBO as IChild;
             }
 
             parent = default(P);
@@ -976,17 +975,17 @@ namespace JalreZa
 
             while (self != null)
             {
-                var returnValue = self.GetParent();
-                if (returnValue is P)
+                var parentBO = self.GetParent();
+                if (parentBO is P)
                 {
-                    var result = (P)returnValue;
+                    var result = (P)parentBO;
                     if (predicate(result))
                     {
                         parent = result;
                         return true;
                     }
                 }
-                self = returnValue as IChild;
+                self = parentBO as IChild;
             }
 
             // The search climbs the whole chain of parents and returns the first one of type P
@@ -1218,7 +1217,7 @@ namespace JalreZa
             // by the base removal would leave notifications off. The flag is off while the base
             // removes the item, so only the single Remove event raised further down reaches
             // listeners, and that event carries the child and its index.
-            bool bypassPropertyChecks = _shouldRaiseCollectionChanged;
+            bool shouldRaiseCollectionChanged = _shouldRaiseCollectionChanged;
             try
             {
                 _shouldRaiseCollectionChanged = false;
@@ -1227,7 +1226,7 @@ namespace JalreZa
             }
             finally
             {
-                _shouldRaiseCollectionChanged = bypassPropertyChecks;
+                _shouldRaiseCollectionChanged = shouldRaiseCollectionChanged;
             }
 
             // Unless CompletelyRemoveChild is true, the child is deleted and moved to DeletedList,
@@ -1266,7 +1265,7 @@ namespace JalreZa
 
             C child = default(C);
 
-            bool bypassPropertyChecks = _shouldRaiseCollectionChanged;
+            bool shouldRaiseCollectionChanged = _shouldRaiseCollectionChanged;
             // When the same instance is put back at its own index, child stays null. Its hooks are
             // left in place, nothing is deleted, and the Replace event carries a null old item.
             if (!ReferenceEquals(this[index], item))
@@ -1284,7 +1283,7 @@ namespace JalreZa
             }
             finally
             {
-                _shouldRaiseCollectionChanged = bypassPropertyChecks;
+                _shouldRaiseCollectionChanged = shouldRaiseCollectionChanged;
             }
 
             // The new item only gets event hooks when it replaces a different object. If it was

@@ -1422,9 +1422,8 @@ namespace JalreZa.Business
           // A null result, after conversion, is stored as the property's default value, not as
           // null.
           if (value == null) value = mapping.PropertyInfo.DefaultValue;
-          var v = value;
           // LoadProperty is used, so output values bypass the authorization checks of SetProperty.
-          LoadProperty(mapping.PropertyInfo, v);
+          LoadProperty(mapping.PropertyInfo, value);
         }
       }
     }
@@ -2175,8 +2174,7 @@ namespace JalreZa.Business
         var parentBO = child.GetParent();
         if(parentBO is P)
         {
-          var resultParent = (P)parentBO;
-          parent = resultParent;
+          parent = (P)parentBO;
           return true;           
         }
         child = parentBO as IChild;

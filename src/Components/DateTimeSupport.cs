@@ -35,7 +35,7 @@ namespace JalreZa.Components
 				{
 					// Converts stopwatch ticks into DateTime ticks of 100 ns, e.g. at 1 MHz
 					// frequency one stopwatch tick adds 10 DateTime ticks.
-					var stopwatchConversionRatio = 10000000.0 / Stopwatch.Frequency;
+					var stopwatchConversionRatio = (double)TimeSpan.TicksPerSecond / Stopwatch.Frequency;
 					var diffTimestamp = Stopwatch.GetTimestamp() - _cestNowTimestamp;
 					var addTicks = (long)(diffTimestamp * stopwatchConversionRatio);
 

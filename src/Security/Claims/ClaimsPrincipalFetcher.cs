@@ -48,7 +48,7 @@ namespace JalreZa.Security.Claims
                     // Stock wins over branch, branch over owner; with stock unset and branch 5,
                     // roles are fetched for 5.
                     int idState = identityData.IDStock != int.MinValue ? identityData.IDStock : identityData.IDBranch != int.MinValue ? identityData.IDBranch : identityData.IDOwner;
-                    Claim[] roleClaims = _identityRoleFetcher.Fetch(identityData.IDUser, idState).Select(i => new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", i)).ToArray();
+                    Claim[] roleClaims = _identityRoleFetcher.Fetch(identityData.IDUser, idState).Select(i => new Claim(ClaimTypes.Role, i)).ToArray();
                     Claim[] claims = identityData.AddClaims(roleClaims);
                     return new ClaimsPrincipal(new ClaimsIdentity(claims, authenticationScheme));
                 }
