@@ -105,8 +105,8 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
     {
         base.OnSetState(info);
         // The null-forgiving operators have no effect on these value types.
-        _expandLevel = info.GetInt32(nameof(_expandLevel))!;
-        _updateItemTreeInfoOnAdd = info.GetBoolean(nameof(_updateItemTreeInfoOnAdd))!;
+        _expandLevel = info.GetInt32(nameof(_expandLevel));
+        _updateItemTreeInfoOnAdd = info.GetBoolean(nameof(_updateItemTreeInfoOnAdd));
     }
 
     #endregion
@@ -436,10 +436,10 @@ public abstract class TreeCollectionBase<T, C> : DialBase<T, C>, ITreeCollection
     {
         // The parent's level and sort are read below, so they must be calculated first.
         EnsureTreeInfo();
-        var idParentItemParent = parent == null ? int.MinValue : parent.ID;
+        var idParent = parent == null ? int.MinValue : parent.ID;
         // Read before the item is re-parented, so n is the current number of siblings and the item
         // is placed after them.
-        var siblings = GetChildItems(idParentItemParent);
+        var siblings = GetChildItems(idParent);
         var n = siblings.Length;
 
         item.Level = parent == null ? 0 : parent._level + 1;

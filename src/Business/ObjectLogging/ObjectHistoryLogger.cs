@@ -235,19 +235,19 @@ public sealed class ObjectHistoryLogger(IExceptionReporter exceptionReporter) : 
     {
         // Children are logged into a separate queue so their entries can be merged here instead of
         // being queued one by one.
-        var valueQueueX = new ObjectPropertyValueQueueList();
+        var childValueQueue = new ObjectPropertyValueQueueList();
         foreach (var childObject in logObject.ChildLogObjects)
         {
-            DoLogObject(childObject, valueQueueX);
+            DoLogObject(childObject, childValueQueue);
         }
-        if(valueQueueX.Count > 0)
+        if(childValueQueue.Count > 0)
         {
             // Free collections collapse every child entry into one entry that takes the first
             // child's object id and code, with the non-null values joined by "||". For example,
             // child values "A", null and "C" give "A||C". Nothing is queued when no child produced
             // an entry.
-            valueQueue.AddNew(valueQueueX[0].IDObject, valueQueueX[0].ObjectPropertyCode, 
-                string.Join("||", valueQueueX.Where(i => i.Value != null).Select(i => i.Value.ToString())), false);
+            valueQueue.AddNew(childValueQueue[0].IDObject, childValueQueue[0].ObjectPropertyCode, 
+                string.Join("||", childValueQueue.Where(i => i.Value != null).Select(i => i.Value.ToString())), false);
         }
     }
     #endregion
