@@ -150,8 +150,7 @@ namespace JalreZa.Tools
       await _toolDialLock.WaitAsync();
       try
       {
-        var dial = await DialCache.GetDialAsync(ToolDialCode);
-        var toolDial = (ToolDial)dial;
+        var toolDial = (ToolDial)await DialCache.GetDialAsync(ToolDialCode);
 
         // Checks the cache again under the lock so concurrent callers load the registry dial only
         // once.
@@ -202,11 +201,11 @@ namespace JalreZa.Tools
     {
 
       var @namespace = "JalreZa";
-      var @oldNamespace = "Avalanche";
+      var oldNamespace = "Avalanche";
       // Type names registered under the "Avalanche." prefix are mapped to "JalreZa." before
       // loading.
       var type = TypeFactory.GetType(toolDialEntry.BOType.Replace(
-        $"{@oldNamespace}.", $"{@namespace}."));
+        $"{oldNamespace}.", $"{@namespace}."));
 
       if (type != null)
       {

@@ -38,17 +38,17 @@ namespace JalreZa.Business.LoadManager
         {
             // The parameters are copied into a new list so the stored array is never modified
             // across repeated loads.
-            var pList = new List<object>();
-            pList.AddRange(_parameters);
-            EventHandler<DataPortalResult<T>> fc = (sender, result) =>
+            var parameters = new List<object>();
+            parameters.AddRange(_parameters);
+            EventHandler<DataPortalResult<T>> handler = (sender, result) =>
             {
                 callback(this, result);
             };
 
             // The result handler is inserted first, so the factory's first parameter must accept
             // it, followed by the stored parameters in order.
-            pList.Insert(0, fc);
-            _factory.DynamicInvoke(pList.ToArray());
+            parameters.Insert(0, handler);
+            _factory.DynamicInvoke(parameters.ToArray());
         }
     }
 }

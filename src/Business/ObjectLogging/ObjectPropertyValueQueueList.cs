@@ -65,10 +65,10 @@ namespace JalreZa.Business.ObjectLogging
                 var valueProvider = entry?.ValueProvider;
                 if (!string.IsNullOrEmpty(valueProvider))
                 {
-                    var p = new DataMap { { "IDObject", value.IDObject } };
-                    var dt = new DataMapping[] { ("Value", typeof(object)) };
+                    var parameters = new DataMap { { "IDObject", value.IDObject } };
+                    var mappings = new DataMapping[] { ("Value", typeof(object)) };
                     persister = persister ?? ServiceProvider.GetService<IPersister>();
-                    var resultList = persister.Fetch(valueProvider, dt, p);
+                    var resultList = persister.Fetch(valueProvider, mappings, parameters);
                     // Only the first row is used. If the provider returns no rows, the queued
                     // value becomes null.
                     value.Value = resultList.Length > 0 ? resultList[0]["Value"] : null;

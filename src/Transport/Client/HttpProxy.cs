@@ -163,11 +163,10 @@ namespace JalreZa.Transport.Client
       // A relative reference that holds only a query keeps the base path and replaces its query.
       // For example, a base ending in /portal becomes /portal?operation=fetch.
       var url = new Uri(DataPortalUrl, "?operation=" + operation);
-      var request = new HttpRequestMessage(HttpMethod.Post, url)
+      return new HttpRequestMessage(HttpMethod.Post, url)
       {
         Content = new ByteArrayContent(content)
       };
-      return request;
     }
 
 
@@ -210,11 +209,11 @@ namespace JalreZa.Transport.Client
       return result;
     }
 
-    private static object Deserialize(byte[] obj)
+    private static object Deserialize(byte[] buffer)
     {
       // Mirrors Serialize: the body must be GZip-compressed output of the same formatter.
-      if (obj != null)
-        using (var stream = new MemoryStream(obj))
+      if (buffer != null)
+        using (var stream = new MemoryStream(buffer))
         using (var zipStream = new GZipStream(stream, CompressionMode.Decompress))
           return GetFormatter().Deserialize(zipStream);
       return null;
