@@ -39,8 +39,8 @@ namespace JalreZa.ExceptionReporting
             var message = string.IsNullOrEmpty(exception.Message) ? "???" : exception.Message;
             // The whole exception, not only the inner one, is passed to the formatter and stored
             // as text.
-            var innerException = ServiceProvider.GetService<IExceptionFormatter>().FormatException(exception);
-            return new ExceptionInfo() { Message = message, Exception = innerException };
+            var exceptionText = ServiceProvider.GetService<IExceptionFormatter>().FormatException(exception);
+            return new ExceptionInfo() { Message = message, Exception = exceptionText };
         }
 
         private ExceptionInfo() { }

@@ -1,7 +1,5 @@
 using System;
 using System.Threading.Tasks;
-#if !NET40 && !NETFX_CORE
-#endif
 using System.Runtime.Serialization;
 using JalreZa.Transport.Server;
 using JalreZa.Transport.Client;

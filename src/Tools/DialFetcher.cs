@@ -24,7 +24,7 @@ namespace JalreZa.Tools
       }
       catch (Exception ex)
       {
-        var returnException = true;
+        var rethrow = true;
 
         // A portal proxy failure while dial expiration is on turns expiration off, flags it for
         // reset, and falls back to the cached dial. The error is rethrown only when no cached dial
@@ -36,9 +36,9 @@ namespace JalreZa.Tools
 
           dial = DialCache.GetDial(code);
 
-          returnException = (dial == null);
+          rethrow = (dial == null);
         }
-        if (returnException)
+        if (rethrow)
         {
           throw;
         }
@@ -60,7 +60,7 @@ namespace JalreZa.Tools
       }
       catch (Exception ex)
       {
-        var returnException = true;
+        var rethrow = true;
 
         if (DialCache.DialExpiration && ex.FindException<DataPortalProxyException>() != null)
         {
@@ -69,9 +69,9 @@ namespace JalreZa.Tools
 
           dial = await DialCache.GetDialAsync(code);
 
-          returnException = (dial == null);
+          rethrow = (dial == null);
         }
-        if (returnException)
+        if (rethrow)
         {
           throw;
         }
@@ -86,9 +86,7 @@ namespace JalreZa.Tools
         throw new ArgumentNullException(nameof(code));
 
       // This filtered fetch has no cache fallback, so every failure propagates.
-      var dial = (await DialRequest.GetAsync(code, filteringCriteria)).Result;
-
-      return dial;
+      return (await DialRequest.GetAsync(code, filteringCriteria)).Result;
     }
   }
 }

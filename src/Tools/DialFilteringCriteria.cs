@@ -40,10 +40,9 @@ namespace JalreZa.Tools
     public static BinaryCriteria And(params DialFilteringCriteria[] expressions)
     {
       // The operand array is copied into a list. Passing no operands gives an empty And.
-      var result = new BinaryCriteria { 
+      return new BinaryCriteria { 
         CriteriaType = CriteriaType.And, 
         Operands = expressions.ToList() };
-      return result;
     }
 
     public static LikeCriteria NameLike(string value)
@@ -54,20 +53,18 @@ namespace JalreZa.Tools
 
     public static ContainsCriteria Contains(string propertyName, ICollection values)
     {
-      var result = new ContainsCriteria(propertyName, values)
+      return new ContainsCriteria(propertyName, values)
       {
         CriteriaType = CriteriaType.Contains
       };
-      return result;
     }
 
     private static LikeCriteria Like(string propertyName, string value)
     {
-      var result = new LikeCriteria(propertyName, value)
+      return new LikeCriteria(propertyName, value)
       {
         CriteriaType = CriteriaType.Like
       };
-      return result;
     }
 
     #endregion //Static Methods

@@ -44,8 +44,7 @@ namespace JalreZa.Tools
 					ContainsCriteria containsCriteria = (ContainsCriteria)filteringCriteria;
 					// The value list is copied to an array on each evaluation, then compared with
 					// the entry's property value by object equality.
-					Expression<Func<IDialEntry, bool>> containsExpression = dialEntry => ((IEnumerable)containsCriteria.PropertyValue).Cast<object>().ToArray().Contains(dialEntry.GetPropertyValue(containsCriteria.PropertyName));
-					return containsExpression;
+					return dialEntry => ((IEnumerable)containsCriteria.PropertyValue).Cast<object>().ToArray().Contains(dialEntry.GetPropertyValue(containsCriteria.PropertyName));
 				default:
 					throw new InvalidOperationException();
 			}

@@ -125,12 +125,12 @@ namespace JalreZa.Business.ObjectLogging
                 if (!string.IsNullOrEmpty(xmlString))
                 {
                     var persister = ServiceProvider.GetService<IPersister>();
-                    var objParameters = new DataMap
+                    var parameters = new DataMap
                     {
                         { "IDUser", idUser },
                         { "Values", xmlString }
                     };
-                    persister.Execute("pObjectHistoryValueQueue_I", objParameters, 300);
+                    persister.Execute("pObjectHistoryValueQueue_I", parameters, 300);
                 }
             }
             else
@@ -140,12 +140,12 @@ namespace JalreZa.Business.ObjectLogging
                 if (dt.Rows.Count > 0)
                 {
                     var persister = ServiceProvider.GetService<IPersister>();
-                    var objParameters = new DataMap
+                    var parameters = new DataMap
                     {
                         { "IDUser", idUser },
                         { "ObjectPropertyValueQueueTable", dt  }
                     };
-                    persister.Execute("pObjectHistoryValueQueue_Direct_I", objParameters, 300);
+                    persister.Execute("pObjectHistoryValueQueue_Direct_I", parameters, 300);
                 }
             }
         }

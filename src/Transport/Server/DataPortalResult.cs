@@ -16,7 +16,7 @@ namespace JalreZa.Transport.Server
     [Serializable()]
     public sealed class DataPortalResult : MobileObject
     {
-        private static readonly Type _objectType = typeof(ISerializable);
+        private static readonly Type _iSerializableType = typeof(ISerializable);
 
         private object _returnObject;
 
@@ -69,7 +69,7 @@ namespace JalreZa.Transport.Server
             base.OnSetState(info);
             if (info.GetNameSet().Contains("_returnObject"))
             {
-                _returnObject = info.GetValue("_returnObject", _objectType);
+                _returnObject = info.GetValue("_returnObject", _iSerializableType);
             }
         }
     }

@@ -6,7 +6,7 @@ namespace JalreZa.Transport.Hosts.MobileChannel;
 [Serializable()]
 public sealed class DeleteRequest : RequestBase
 {
-    private static readonly Type _objType = typeof(System.Runtime.Serialization.ISerializable);
+    private static readonly Type _iSerializableType = typeof(System.Runtime.Serialization.ISerializable);
 
 
     private DeleteRequest(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
@@ -48,6 +48,6 @@ public sealed class DeleteRequest : RequestBase
             _objectType = System.Type.GetType(info.GetValue<string>("_objectType"));
 
         if (set.Contains("_criteria"))
-            _criteria = info.GetValue("_criteria", _objType);
+            _criteria = info.GetValue("_criteria", _iSerializableType);
     }
 }

@@ -6,7 +6,7 @@ namespace JalreZa.Transport.Hosts.MobileChannel;
 [Serializable()]
 public sealed class ExecuteRequest : RequestBase
 {
-    private static readonly Type _objType = typeof(System.Runtime.Serialization.ISerializable);
+    private static readonly Type _iSerializableType = typeof(System.Runtime.Serialization.ISerializable);
 
 
     private ExecuteRequest(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
@@ -45,9 +45,9 @@ public sealed class ExecuteRequest : RequestBase
         base.OnSetState(info);
         var set = info.GetNameSet();
         if (set.Contains("_object"))
-            _object = info.GetValue("_object", _objType);
+            _object = info.GetValue("_object", _iSerializableType);
 
         if (set.Contains("_criteria"))
-            _criteria = info.GetValue("_criteria", _objType);
+            _criteria = info.GetValue("_criteria", _iSerializableType);
     }
 }

@@ -5,7 +5,7 @@ namespace JalreZa.Transport.Hosts.MobileChannel;
 [Serializable()]
 public sealed class UpdateRequest : RequestBase
 {
-    private static readonly Type _objType = typeof(System.Runtime.Serialization.ISerializable);
+    private static readonly Type _iSerializableType = typeof(System.Runtime.Serialization.ISerializable);
 
     private object _object;
 
@@ -34,6 +34,6 @@ public sealed class UpdateRequest : RequestBase
     {
         base.OnSetState(info);
         if (info.GetNameSet().Contains("_object"))
-            _object = info.GetValue("_object", _objType);
+            _object = info.GetValue("_object", _iSerializableType);
     }
 }
